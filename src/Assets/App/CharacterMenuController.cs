@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
+using VrmAiFriend;
 using UnityEngine.UIElements;
 
 /// <summary>
@@ -858,7 +859,7 @@ public sealed class CharacterMenuController
             float tabHeight = personalityTab.layout.height;
             if (tabHeight > 1f)
             {
-                float contentsMax = tabHeight * VrmMenuView.TabContentsMaxHeightRatio;
+                float contentsMax = tabHeight;
                 float headerH = personalityTab.Q<VisualElement>("menu-header")?.layout.height ?? 0f;
                 float tabBarH = personalityTab.Q<VisualElement>("tab-bar")?.layout.height ?? 0f;
                 float tabBodyPad = personalityTab.resolvedStyle.paddingTop

@@ -85,6 +85,7 @@ public sealed class VrmMenuCharacterSetCoordinator
 
     public void OnCharacterSetCreateClicked()
     {
+        _host.MenuView?.ShowCharacterSetNameDialog(string.Empty, OnCharacterSetCreateNameEntered);
     }
 
     public void OnCharacterSetCreateNameEntered(string displayName)
@@ -125,6 +126,7 @@ public sealed class VrmMenuCharacterSetCoordinator
 
     public void OnCharacterSetDeleteClicked()
     {
+        _host.MenuView?.ShowConfirmDialog("セットを削除", "選択中のセットを削除しますか？", "削除する", () => DeleteCharacterSet(_host.MenuView.GetSelectedCharacterSetId()));
     }
 
     public void DeleteCharacterSet(string setId)

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using UnityEngine;
+using VrmAiFriend;
 
 /// <summary>
 /// Gemini REST API で、記憶の「抽出」（JSON 文字列）だけ実行する。会話記録からの記憶更新に利用する。

@@ -152,7 +152,7 @@ public class LiveVoicePlaybackInterruptHandler
         }
         else if (this._host._micCalibrationInProgress)
         {
-            this._host._micEchoCalibration.CancelMicSensitivityCalibration(playbackInterruptedCalibration: true);
+            this._host._micEchoCalibration.CancelMicSensitivityCalibration(stopAivis: true);
         }
 
         if (this._host.logResponseLatency)
@@ -166,7 +166,7 @@ public class LiveVoicePlaybackInterruptHandler
         // 提案/挨拶中の割り込み: リセット前にターンを終了する。
         if (this._host._proactiveTurnInProgress)
         {
-            this._host._proactiveAiController.CompleteProactiveTurn(success: false);
+            this._host._proactiveAiController.CompleteProactiveTurn(recordTopic: false);
         }
 
         this._host._aivisSpeechPipeline.ResetResponseLatencyCycle();

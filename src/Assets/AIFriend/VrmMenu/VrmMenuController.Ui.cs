@@ -161,7 +161,7 @@ internal sealed class VrmMenuShellController
         _view.VoicePanelController.EnsureAivisModelListViewConfigured();
         if (_view._aivisPlayer != null && _view._aivisSpeakers.Count == 0)
         {
-            _view.VoicePanelController.RefreshAivisModelChoices(forceRefresh: false);
+            _view.VoicePanelController.RefreshAivisModelChoices(false);
         }
     }
 

@@ -29,7 +29,7 @@ public sealed class VrmMenuHubActions
 
         _host.MenuView?.ShowApiKeyDialog(
             "GEMINI API キーが未設定です。会話を開始するには API キーを入力してください。",
-            allowCancel: true);
+            required: false);
     }
 
     public void HandleGeminiAuthenticationFailed(string message)
@@ -38,7 +38,7 @@ public sealed class VrmMenuHubActions
             string.IsNullOrWhiteSpace(message)
                 ? "GEMINI API キーでの認証に失敗しました。API キーを再設定してください。"
                 : message,
-            allowCancel: true);
+            required: false);
     }
 
     public async void OnGeminiApiKeySaveClicked(string apiKey)
@@ -133,7 +133,7 @@ public sealed class VrmMenuHubActions
 
         _pendingHubModelIndex = index;
         CharacterModel model = hub.HeartedModels[index];
-        _host.MenuView.ShowConditionsModal(model, confirmMode: true);
+        _host.MenuView.ShowConditionsModal(model, confirmLoadMode: true);
     }
 
     public void OnHubModalConfirmed()
@@ -169,6 +169,6 @@ public sealed class VrmMenuHubActions
             return;
         }
 
-        _host.MenuView.ShowConditionsModal(_host.ActiveHubModel, confirmMode: false);
+        _host.MenuView.ShowConditionsModal(_host.ActiveHubModel, confirmLoadMode: false);
     }
 }

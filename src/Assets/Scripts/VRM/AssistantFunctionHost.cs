@@ -174,6 +174,10 @@ public sealed class AssistantFunctionHost : MonoBehaviour
         _functionRegistry.Register(new StartTimerFunction(() => enableTimerFunctionCalling, () => _oneShotTimerService));
         _functionRegistry.Register(new ListTimersFunction(() => enableTimerFunctionCalling, () => _oneShotTimerService));
         _functionRegistry.Register(new CancelTimerFunction(() => enableTimerFunctionCalling, () => _oneShotTimerService));
+        _functionRegistry.Register(new AddTodoFunction(() => AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Todo)));
+        _functionRegistry.Register(new ListTodosFunction(() => AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Todo)));
+        _functionRegistry.Register(new CompleteTodoFunction(() => AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Todo)));
+        _functionRegistry.Register(new RemoveTodoFunction(() => AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Todo)));
         _functionRegistry.Register(new LaunchAppFunction(
             () => enableLauncherFunctionCalling && AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.LaunchApp),
             () => launcherApps,

@@ -20,7 +20,7 @@ internal sealed class VrmMenuSettingsPanel
 
     internal void RefreshMicLevelMeterIfNeeded()
     {
-        if (!_view._uiBuilt || !_view._menuVisible || _view._activeTab != VrmMenuView.MenuTab.Settings || _view._micLevelFill == null)
+        if (!_view._uiBuilt || !_view._menuVisible || _view._activeTab != MenuTab.Settings || _view._micLevelFill == null)
         {
             return;
         }

@@ -669,7 +669,7 @@ public class LiveVoiceMicEchoCalibration
         AmbientCareEventKind detected = _host._ambientCareDetector.Process(
             rms,
             Time.realtimeSinceStartup,
-            isListening: true);
+            detectionEnabled: true);
         if (detected == AmbientCareEventKind.None)
         {
             return;

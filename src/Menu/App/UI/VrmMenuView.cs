@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Pixiv.VroidSdk.Api.DataModel;
 using UnityEngine;
+using VrmAiFriend;
 using UnityEngine.UIElements;
 using FontAsset = UnityEngine.TextCore.Text.FontAsset;
 
@@ -1055,6 +1056,10 @@ public class VrmMenuView : MonoBehaviour
         _conversationLogClearButton = root.Q<Button>("conversation-log-clear");
         _conversationLogSaveButton = root.Q<Button>("conversation-log-save");
         _conversationLogCloseButton = root.Q<Button>("conversation-log-close");
+        if (_conversationLogViewButton != null) _conversationLogViewButton.clicked += AiStatusPanel.ShowConversationLogModal;
+        if (_conversationLogClearButton != null) _conversationLogClearButton.clicked += AiStatusPanel.OnConversationLogClearClicked;
+        if (_conversationLogSaveButton != null) _conversationLogSaveButton.clicked += AiStatusPanel.OnConversationLogSaveClicked;
+        if (_conversationLogCloseButton != null) _conversationLogCloseButton.clicked += AiStatusPanel.HideConversationLogModal;
         _geminiLiveModelLabel = root.Q<Label>("gemini-live-model");
         _geminiLiveStatusLabel = root.Q<Label>("gemini-live-status");
         _geminiApiKeyField = root.Q<TextField>("gemini-api-key-field");

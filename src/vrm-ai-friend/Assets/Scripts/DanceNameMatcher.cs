@@ -328,7 +328,7 @@ public static class DanceNameMatcher
         return text;
     }
 
-    private static string ToHiragana(string text)
+    internal static string ToHiragana(string text)
     {
         StringBuilder builder = new(text.Length);
         foreach (char c in text)
@@ -350,12 +350,12 @@ public static class DanceNameMatcher
         return builder.ToString();
     }
 
-    private static bool IsKana(char c)
+    internal static bool IsKana(char c)
     {
         return (c >= 'ぁ' && c <= 'ん') || c == 'ゔ';
     }
 
-    private static string KanaToRomaji(string text, ref int index)
+    internal static string KanaToRomaji(string text, ref int index)
     {
         char current = text[index];
         if (current == 'っ')
@@ -396,7 +396,7 @@ public static class DanceNameMatcher
         return string.Empty;
     }
 
-    private static float LevenshteinSimilarity(string a, string b)
+    internal static float LevenshteinSimilarity(string a, string b)
     {
         if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b))
         {

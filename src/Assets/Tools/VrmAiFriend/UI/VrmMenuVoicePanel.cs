@@ -56,7 +56,7 @@ internal sealed class VrmMenuVoicePanel
                     AivisSpeechPlayer.TryOpenDownloadPage();
                 }
 
-                _view.SettingsPanelController.UpdateAivisRuntimeStatusAsync(force: true);
+                _view.SettingsPanelController.UpdateAivisRuntimeStatusAsync(true);
             };
         }
 
@@ -545,7 +545,7 @@ internal sealed class VrmMenuVoicePanel
         _view.SettingsPanelController.WireMicrophoneMuteEvents();
         _view.SettingsPanelController.StartAivisStatusPolling();
         _view.SettingsPanelController.StartMicStatusPolling();
-        _view.SettingsPanelController.UpdateAivisRuntimeStatusAsync(force: true);
+        _view.SettingsPanelController.UpdateAivisRuntimeStatusAsync(true);
 
         if (_view._aivisPlayer.Speakers.Count == 0)
         {

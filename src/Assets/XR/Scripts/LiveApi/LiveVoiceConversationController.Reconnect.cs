@@ -193,7 +193,7 @@ public class LiveVoiceReconnectHandler
         _host._spokenSpeechThisCycle.Clear();
         _host._playbackInterruptHandler.ResetPlaybackInterruptState();
         _host._interruptedStallWatch.Reset();
-        _host._proactiveAiController.ResetProactiveState(resetIdleTimer: false);
+        _host._proactiveAiController.ResetProactiveState(resetTopicHistory: false);
         _host._lastAnyTranscriptionTime = Time.realtimeSinceStartup;
 
         _host.ResolveReferences();
@@ -289,7 +289,7 @@ public class LiveVoiceReconnectHandler
         _host._lastMicSendLogRealtime = 0f;
         _host._loggedMicBlocked = false;
         _host.ResetPlaybackInterruptState();
-        _host.ResetProactiveState(resetIdleTimer: false);
+        _host.ResetProactiveState(resetTopicHistory: false);
         _host._lastAnyTranscriptionTime = Time.realtimeSinceStartup;
         _host.StartProactiveLoopIfNeeded();
         _host.memoryManager?.StartLoopIfNeeded();
@@ -494,7 +494,7 @@ public class LiveVoiceReconnectHandler
                 _host._spokenSpeechThisCycle.Clear();
                 _host.ResetPlaybackInterruptState();
                 _host._interruptedStallWatch.Reset();
-                _host.ResetProactiveState(resetIdleTimer: false);
+                _host.ResetProactiveState(resetTopicHistory: false);
                 _host._lastAnyTranscriptionTime = Time.realtimeSinceStartup;
                 _host.NotifyGeminiLiveConnectionStatus("再接続中...");
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
+using VrmAiFriend;
 using Pixiv.VroidSdk;
 using Pixiv.VroidSdk.Api.DataModel;
 
@@ -283,7 +284,7 @@ public static class CharacterSetService
 
         SyncSelectedSetFromActiveConfig();
         CharacterAppearanceDiagnostics.LogSwitchApplied(
-            set.id, success: true, "personality+appearance synced");
+            set.id, appearanceOk: true, "personality+appearance synced");
 
         return (true, "「" + GetSelectedDisplayName() + "」に切り替えました。");
     }
@@ -694,7 +695,7 @@ public static class CharacterSetService
                 hasBundled = await menu.ReloadBundledAppearanceAsync(
                     bundledPath,
                     forceReload,
-                    releasePreviousAppearance: true);
+                    clearHubSelection: true);
             }
 
             CharacterAppearanceDiagnostics.LogAppearanceApply(
@@ -823,7 +824,7 @@ public static class CharacterSetService
         bool reloaded = await menu.ReloadBundledAppearanceAsync(
             bundledPath,
             forceReload: true,
-            releasePreviousAppearance: true);
+            clearHubSelection: true);
         CharacterAppearanceDiagnostics.LogAppearanceApply(
             phase, false, bundledPath, set?.hubModelId, reloaded);
         if (reloaded)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// AivisSpeech Desktop App（AivisSpeech.app）の検出と起動。

@@ -1,0 +1,6 @@
+/// <summary>AivisSpeech 警告ダイアログの種類。</summary>
+public enum AivisAlertDialogKind
+{
+    None,
+    NotInstalled,
+}

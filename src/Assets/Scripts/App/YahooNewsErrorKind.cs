@@ -1,0 +1,7 @@
+/// <summary>Yahoo!ニュース取得のエラー種別。</summary>
+public enum YahooNewsErrorKind
+{
+    None,
+    Network,
+    Parse,
+}

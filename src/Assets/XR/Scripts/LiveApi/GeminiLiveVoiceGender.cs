@@ -1,0 +1,6 @@
+/// <summary>Gemini Live の声の性別区分。</summary>
+public enum GeminiLiveVoiceGender
+{
+    Female,
+    Male,
+}
