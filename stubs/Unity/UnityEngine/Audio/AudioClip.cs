@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.AudioClip (Unity 6): PCM data kept as interleaved floats; streamed clips read through
 // their PCMReaderCallback while an AudioSource plays them. Resources: .wav (PCM 16-bit, also 8/24/32-bit and float)
-// is decoded; any other extension (.mp3) becomes a 1 s silent placeholder (44.1 kHz stereo).
+// is decoded; .mp3/.ogg become a 1 s silent placeholder (44.1 kHz stereo); other files are not clips (null).
 using System;
 using System.IO;
 
@@ -102,7 +102,8 @@ namespace UnityEngine
                 clip.SetData(wav.Samples, 0);
                 return clip;
             }
-            return Create(name, 44100, 2, 44100, false);
+            string ext = Path.GetExtension(fullPath).ToLowerInvariant();
+            return ext == ".mp3" || ext == ".ogg" ? Create(name, 44100, 2, 44100, false) : null;
         }
     }
 }

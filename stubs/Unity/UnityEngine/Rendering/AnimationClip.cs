@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.AnimationClip and WrapMode (Unity 6): a named clip with a length and loop flag, no curves.
 // A resource .anim file is a placeholder: a line "length: 2.5" gives its length in seconds (else 1 s), a line
-// "loop: 1" (or true) marks it looping.
+// "loop: 1" (or true) marks it looping. Other files are not clips (null).
 using System;
 using System.Globalization;
 using System.IO;
@@ -19,6 +19,7 @@ namespace UnityEngine
 
         public static AnimationClip LoadFromResourceFile(string fullPath)
         {
+            if (!string.Equals(Path.GetExtension(fullPath), ".anim", StringComparison.OrdinalIgnoreCase)) return null;
             var clip = new AnimationClip { name = Path.GetFileNameWithoutExtension(fullPath) };
             foreach (var raw in File.ReadLines(fullPath))
             {

@@ -83,6 +83,8 @@ public class StandbyAnimationController : MonoBehaviour
 
     private void OnEnable()
     {
+        WireConnectionEvents();
+        ApplyCurrentConnectionStatus();
     }
 
     private void OnDisable()
