@@ -1,0 +1,77 @@
+// コンソールのコマンド（README の一覧）をメインスレッドで実行する: UI 操作と入力機器の代役への入力。
+using System;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+public static class ConsoleCommands
+{
+    public static void Execute(string verb, string rest)
+    {
+        switch (verb)
+        {
+            case "quit":
+                Application.Quit();
+                break;
+            case "ui":
+                System.Console.Write(UITreeDump.Dump(Root()));
+                break;
+            case "click":
+                UITreeDump.Click(Find(rest));
+                break;
+            case "set":
+            {
+                int space = rest.IndexOf(' ');
+                string name = space < 0 ? rest : rest.Substring(0, space);
+                UITreeDump.SetValue(Find(name), space < 0 ? "" : rest.Substring(space + 1));
+                break;
+            }
+            case "select":
+            {
+                var parts = rest.Split(' ', 2);
+                UITreeDump.SelectListItem((ListView)Find(parts[0]), int.Parse(parts[1], CultureInfo.InvariantCulture));
+                break;
+            }
+            case "key":
+                Keyboard.current.PressForOneFrame(rest.Split('+', StringSplitOptions.RemoveEmptyEntries));
+                break;
+            case "mouse":
+            {
+                var p = Point(rest);
+                Mouse.current.MoveTo(p.x, p.y);
+                break;
+            }
+            case "mouse-click":
+            {
+                var p = Point(rest);
+                Mouse.current.ClickForOneFrame(p.x, p.y);
+                break;
+            }
+            case "scroll":
+                Mouse.current.ScrollForOneFrame(float.Parse(rest, CultureInfo.InvariantCulture));
+                break;
+            default:
+                System.Console.WriteLine($"[console] 不明なコマンド: {verb}");
+                break;
+        }
+    }
+
+    static VisualElement Root()
+    {
+        var document = UnityEngine.Object.FindAnyObjectByType<UIDocument>();
+        return document != null ? document.rootVisualElement : null;
+    }
+
+    static VisualElement Find(string name)
+    {
+        return UITreeDump.FindByName(Root(), name)
+            ?? throw new ArgumentException($"要素が見つかりません: {name}");
+    }
+
+    static Vector2 Point(string text)
+    {
+        var parts = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return new Vector2(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture));
+    }
+}
