@@ -22,11 +22,7 @@ namespace VrmAiFriend.StandIns
         public static void Map(WebApplication app)
         {
             app.MapGet("/version", () => StandIn.JsonResult("1.1.0-standin"));
-            app.MapGet("/speakers", () =>
-            {
-                StandIn.Log(Name, $"speakers: {Speakers.Value.Count}");
-                return StandIn.JsonResult(Speakers.Value);
-            });
+            app.MapGet("/speakers", () => StandIn.JsonResult(Speakers.Value));
             app.MapGet("/speaker_info", (string speaker_uuid) =>
             {
                 var speaker = Speakers.Value.FirstOrDefault(s => (string)s["speaker_uuid"] == speaker_uuid);

@@ -65,7 +65,7 @@ namespace VrmAiFriend.StandIns
         public void Dispose()
         {
             _gemini.Drop(false);
-            foreach (var app in _apps) app.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));
+            foreach (var app in _apps) { app.StopAsync().Wait(TimeSpan.FromSeconds(5)); app.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5)); }
         }
 
         static WebApplication Serve(int port, Action<WebApplication> map)
