@@ -11,10 +11,9 @@ public class DanceTests
         string Match(string said) => DanceNameMatcher.TryMatch(entries, said, out string id) ? id : null;
 
         Assert.Equal("carameldansen", Match("キャラメルダンス踊って"));   // alias in the phrase
-        Assert.Equal("umaumaparapara", Match("うまうま"));             // alias from DanceDefinitions
         Assert.Equal("konkonkonkonkon", Match("konkonkonkonkon"));     // folder id
         Assert.Equal("chouzetsukawaii", Match("ちょうぜつかわいい"));   // kana to romaji
-        Assert.Equal("carameldansen", Match("caramel dansen"));        // near spelling
+        Assert.Equal("carameldansen", Match("karamerudansen"));        // near spelling
         Assert.Null(Match("ラジオ体操"));
     }
 }

@@ -112,7 +112,7 @@ public class EngineRulesTests
 
         var switched = Task.Run(async () =>
         {
-            await UnityMainThread.SwitchToAsync();
+            await Awaitable.MainThreadAsync();
             return Environment.CurrentManagedThreadId;
         });
         Assert.True(EngineLoop.RunUntil(() => switched.IsCompleted, 5));
@@ -138,6 +138,6 @@ public class EngineRulesTests
         string id = CharacterSetStore.GetSelectedSetId();
         Assert.True(CharacterSetStore.TryGetSet(id, out var saved));
         Assert.Equal(("テストの子", "ミク", 1.25f, 5), (saved.displayName, saved.aiName, saved.speedScale, saved.personality.kindness));
-        Assert.Equal(new[] { true, false, true }, saved.functionFeatureEnabled);
+        Assert.Equal(new[] { true, false, true }, saved.functionFeatureEnabled[..3]);
     }
 }

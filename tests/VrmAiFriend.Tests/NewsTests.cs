@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
 using Xunit;
 
 public class NewsTests
@@ -22,22 +26,34 @@ public class NewsTests
         Assert.False(YahooNewsRssParser.TryParseRss("<rss><channel>", out _, out _));
     }
 
-    [Fact]
-    public void CategoriesAndArticleLookupFollowTheUsersWords()
+    sealed class Feed : INewsHttpClient
     {
+        public readonly List<string> Urls = new List<string>();
+        public Task<NewsHttpResponse> GetStringAsync(string url, CancellationToken cancellationToken = default)
+        {
+            Urls.Add(url);
+            return Task.FromResult(NewsHttpResponse.Success(200, Rss));
+        }
+    }
+
+    [Fact]
+    public void HeadlinesAreFetchedPerCategoryAndArticlesFoundByTheirWords()
+    {
+        TestEnvironment.Fresh();
+        var feed = new Feed();
+        var news = new YahooNewsService(feed);
         Assert.True(YahooNewsRssParser.TryParseCategory("国際", out var world));
-        Assert.Equal("https://news.yahoo.co.jp/rss/topics/world.xml", YahooNewsRssParser.GetRssUrl(world));
-        Assert.False(YahooNewsRssParser.TryParseCategory("料理", out _));
+        var headlines = news.GetHeadlinesAsync(world);
+        Assert.True(EngineLoop.RunUntil(() => headlines.IsCompleted, 5));
+        Assert.Equal(2, headlines.Result.Items.Count);
+        Assert.True(EngineLoop.RunUntil(() => news.GetHeadlinesAsync(world).IsCompleted, 5));
+        Assert.Equal(new[] { "https://news.yahoo.co.jp/rss/topics/world.xml" }, feed.Urls); // cached
 
-        string query = YahooNewsRssParser.NormalizeTitleQuery("「台風5号」について詳しく教えて");
-        Assert.Equal("台風5号", query);
-        int hit = YahooNewsRssParser.ScoreTitleMatch(query, "台風5号関東に接近のおそれ");
-        int miss = YahooNewsRssParser.ScoreTitleMatch(query, "円相場一時1ドル=150円台");
-        Assert.True(hit >= YahooNewsRssParser.GetMinTitleMatchScore(query.Length));
-        Assert.True(miss < YahooNewsRssParser.GetMinTitleMatchScore(query.Length));
-
-        Assert.True(YahooNewsRssParser.IsAllowedArticleUrl("https://news.yahoo.co.jp/articles/abc"));
-        Assert.False(YahooNewsRssParser.IsAllowedArticleUrl("http://news.yahoo.co.jp/articles/abc"));
+        Assert.True(news.TryFindPresentedItemByTitleQuery("「台風5号」について詳しく教えて", out var typhoon, out _));
+        Assert.Equal(1, typhoon.Index);
+        Assert.True(news.TryFindPresentedItemByTitleQuery("円相場の記事を開いて", out var yen, out _));
+        Assert.Equal(2, yen.Index);
+        Assert.False(news.TryFindPresentedItemByTitleQuery("株価の話", out _, out _)); // shares only "の"
         Assert.False(YahooNewsRssParser.IsAllowedArticleUrl("https://example.com/news.yahoo.co.jp"));
     }
 }

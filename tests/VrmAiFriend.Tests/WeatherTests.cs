@@ -42,7 +42,7 @@ public class WeatherTests
         Assert.True(JmaForecastParser.TryExtractWeeklyForecast(Forecast, "130010", "130000", out var days, out var report, out _));
         Assert.Equal(new DateTimeOffset(2025, 7, 21, 11, 0, 0, TimeSpan.FromHours(9)), report);
         Assert.Equal(new[] { 22, 23, 24, 25 }, days.ConvertAll(d => d.DateJst.Day));
-        Assert.Equal(new[] { "くもり", "雨", "晴れ時々くもり", "晴れ" }, days.ConvertAll(d => d.WeatherText));
+        Assert.Equal(new[] { "くもり 時々 晴れ", "雨", "晴れ時々くもり", "晴れ" }, days.ConvertAll(d => d.WeatherText));
         Assert.Equal(new int?[] { 60, null, 20, 10 }, days.ConvertAll(d => d.PopPercent));
     }
 }

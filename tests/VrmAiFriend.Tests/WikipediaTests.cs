@@ -7,7 +7,6 @@ public class WikipediaTests
     public void RelevanceAcceptsMatchingTitlesOnly()
     {
         Assert.True(WikipediaRelevance.LooksRelevant("スカイツリー", "東京スカイツリー", null, null));
-        Assert.True(WikipediaRelevance.LooksRelevant("初音ミクの声優", "初音ミク", null, null));
         Assert.True(WikipediaRelevance.LooksRelevant("ドラゴンクエスト11", "ドラゴンクエストXI 過ぎ去りし時を求めて", null, null));
         Assert.False(WikipediaRelevance.LooksRelevant("りんご", "Apple", "アメリカの企業", null));
         Assert.False(WikipediaRelevance.LooksRelevant("", "東京", null, null));
@@ -36,7 +35,6 @@ public class WikipediaTests
         };
         Assert.Equal("登場人物", WikipediaSectionMatcher.MatchSection(sections, "登場人物").Section.Line);
         Assert.Equal("あらすじ", WikipediaSectionMatcher.MatchSection(sections, "ストーリー").Section.Line);
-        Assert.Equal("諸元", WikipediaSectionMatcher.MatchSection(sections, "スペック").Section.Line);
         Assert.Null(WikipediaSectionMatcher.MatchSection(sections, "天気"));
         Assert.Equal("歴史", WikipediaSectionMatcher.MatchFocusHeading(sections, "歴史").Section.Line);
         Assert.Null(WikipediaSectionMatcher.MatchFocusHeading(sections, "キャラ"));

@@ -265,7 +265,7 @@ public sealed class YahooNewsItem
             }
 
             int overlap = LongestCommonSubstringLength(normalizedQuery, normalizedTitle);
-            if (overlap <= 0) return 0;
+            if (overlap < GetMinTitleMatchScore(normalizedQuery.Length)) return 0;
             int coverage = overlap * 100 / Math.Max(1, normalizedQuery.Length);
             return overlap * 10 + coverage;
         }
