@@ -31,11 +31,7 @@ public sealed class App : IDisposable
             s_services = StandInServices.StartFromEnvironment();
         }
 
-        EngineLoop.Reset();
-        EngineLoop.Initialize();
-        string path = Path.Combine(Path.GetTempPath(), "vrm-ai-friend-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(path);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", path);
+        string path = TestEnvironment.Fresh();
         if (apiKey != null)
         {
             GeminiApiKeyStore.SaveKey(apiKey);
