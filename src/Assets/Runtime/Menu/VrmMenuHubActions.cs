@@ -88,7 +88,6 @@ public sealed class VrmMenuHubActions
 
         view.HideModal();
         _pendingHubModelIndex = -1;
-        _host.IsLoading = true;
         _host.RefreshMenuUi();
         try
         {
