@@ -19,6 +19,7 @@ public static class Scene
         var camera = cameraObject.AddComponent<Camera>();
         cameraObject.AddComponent<CameraController>();
 
+        var conversation = Create("Conversation");
         var player = Create("Player");
         player.AddComponent<VrmPlayerSetup>();
         var idle = player.AddComponent<IdleMotion>();
@@ -32,7 +33,6 @@ public static class Scene
         var pose = player.AddComponent<PosePhotoController>();
         Set(pose, "idleMotion", idle);
 
-        var conversation = Create("Conversation");
         var session = conversation.AddComponent<GeminiLiveSession>();
         services?.ApplyTo(session);
         var microphone = conversation.AddComponent<MicrophonePcmCapture>();
