@@ -65,6 +65,7 @@ public static class ConsoleCommands
 
     static VisualElement Find(string name)
     {
+        name = name.Replace("\\n", "\n"); // `ui` prints a line break in a text as \n
         return UITreeDump.FindByName(Root(), name)
             ?? throw new ArgumentException($"要素が見つかりません: {name}");
     }

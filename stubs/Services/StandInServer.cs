@@ -65,7 +65,9 @@ namespace VrmAiFriend.StandIns
         public void Dispose()
         {
             _gemini.Drop(false);
-            foreach (var app in _apps) { app.StopAsync().Wait(TimeSpan.FromSeconds(5)); app.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5)); }
+            var stopping = Task.WhenAll(_apps.Select(app => app.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token)));
+            stopping.Wait(TimeSpan.FromSeconds(2));
+            foreach (var app in _apps) app.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(1));
         }
 
         static WebApplication Serve(int port, Action<WebApplication> map)

@@ -204,6 +204,7 @@ public class TouchReactor : MonoBehaviour, ISerializationCallbackReceiver
         }
 
         UnmuteIfNeededForHeadOrChestTouch(target);
+        _standbyAnimationController?.AbortStandbyForTouch();
 
         _liveVoice?.TryReconnectIfDisconnected();
 

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Animator, AnimatorStateInfo, AnimatorClipInfo, Avatar (Unity 6): poses nothing; it runs
+// Stand-in for UnityEngine.Animator, AnimatorStateInfo, AnimatorClipInfo, Avatar (Unity 6): clips have no curves, so
+// each advance writes the humanoid bones' rest rotations back (as Unity writes the pose before LateUpdate); it runs
 // the state machine of its controller's single layer. Setting a controller starts its first state. Play /
 // CrossFade (and the InFixedTime forms) go to a state by name or hash; a cross-fade keeps the next state (and
 // IsInTransition) for the transition's length. Each frame start (EngineLoop.FrameStarted) an active and enabled
@@ -46,6 +47,7 @@ namespace UnityEngine
         Run _current, _next;
         float _fadeElapsed, _fadeDuration;
         readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
+        readonly Dictionary<Transform, Quaternion> _restPose = new Dictionary<Transform, Quaternion>();
 
         static Animator() { EngineLoop.FrameStarted += AdvanceAll; }
         public Animator() { lock (s_all) s_all.Add(this); }
@@ -76,7 +78,7 @@ namespace UnityEngine
         public void SetHumanBones(Dictionary<HumanBodyBones, Transform> bones)
         {
             _bones.Clear();
-            if (bones != null) foreach (var kv in bones) _bones[kv.Key] = kv.Value;
+            if (bones != null) foreach (var kv in bones) { _bones[kv.Key] = kv.Value; if (kv.Value != null) _restPose[kv.Value] = kv.Value.localRotation; }
             if (avatar == null || !avatar.isHuman) avatar = new Avatar(true) { name = name + "Avatar" };
         }
 
@@ -186,6 +188,7 @@ namespace UnityEngine
 
         void Advance(float deltaTime)
         {
+            foreach (var kv in _restPose) if (kv.Key != null) kv.Key.localRotation = kv.Value;
             float dt = deltaTime * speed;
             if (_current != null) _current.Time += dt / LengthOf(_current.State);
             if (_next == null) return;

@@ -1,9 +1,11 @@
 // Stand-in helper for UI Toolkit (not a Unity API), used by the example's console and the tests: prints the shown
 // element tree and acts on an element as a user does. Dump lists each displayed element (a display: none element
 // and its subtree are left out) one a line, indented two spaces a level: type, #name, text or value, and marks
-// (disabled), (focused), (selected). Click, SetValue and SelectListItem act only on an element that is attached to a
-// panel, enabled and shown, and return false otherwise (or when the value does not fit the field).
+// (disabled), (focused), (selected). FindByName also finds an unnamed element by its text or tooltip. Click, SetValue
+// and SelectListItem act only on an element that is attached to a panel, enabled and shown, and return false
+// otherwise (or when the value does not fit the field).
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -60,7 +62,17 @@ namespace UnityEngine.UIElements
             return sb.ToString();
         }
 
-        public static VisualElement FindByName(VisualElement root, string name) => root?.Q<VisualElement>(name);
+        /// The element NAME; else, for an element built in code without a name, the first shown one whose text or tooltip
+        /// is NAME, or with `NAME[N]` the N-th of them (from 0).
+        public static VisualElement FindByName(VisualElement root, string name)
+        {
+            var found = root?.Q<VisualElement>(name);
+            if (found != null || root == null) return found;
+            var m = Regex.Match(name, @"^(.*)\[(\d+)\]$");
+            string text = m.Success ? m.Groups[1].Value : name;
+            return root.Query<VisualElement>().ToList().Where(e => IsShown(e) && ((e as TextElement)?.text == text || e.tooltip == text))
+                .Skip(m.Success ? int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : 0).FirstOrDefault();
+        }
 
         /// Clicks the element: the press moves the focus (to the element or its nearest focusable ancestor, else
         /// nowhere), then a ClickEvent is sent to it (a Button runs `clicked`, a Toggle flips, a RadioButton checks).

@@ -39,6 +39,7 @@ public class GeminiLiveSession : MonoBehaviour
     private CancellationTokenSource _receiveCts;
     private AssistantFunctionHost _functionHost;
     private volatile bool _setupComplete;
+    private bool _authFailed;
 
     public bool IsConnected
     {
@@ -56,7 +57,7 @@ public class GeminiLiveSession : MonoBehaviour
         ? modelName.Substring(ModelsPrefix.Length)
         : modelName;
 
-    /// <summary>接続してセットアップを送る。setupComplete を受けると OnSetupComplete が発火する。</summary>
+    /// <summary>接続してセットアップを送り、setupComplete（OnSetupComplete の発火）まで最大 15 秒待つ。</summary>
     public async Task<bool> ConnectAsync()
     {
         var apiKey = GeminiApiKeyStore.LoadKey();
@@ -88,11 +89,15 @@ public class GeminiLiveSession : MonoBehaviour
         }
 
         _socket = socket;
-        _setupComplete = false;
+        _setupComplete = _authFailed = false;
         _receiveCts = new CancellationTokenSource();
         var token = _receiveCts.Token;
         _ = Task.Run(() => ReceiveLoopAsync(socket, token));
         await SendTextAsync(setupJson).ConfigureAwait(true);
+        for (var until = Time.realtimeSinceStartup + 15f; IsConnected && !_setupComplete && Time.realtimeSinceStartup < until;)
+            await Task.Yield();
+        if (_authFailed) // 待機中に認証エラーで閉じた: 呼び出し側の「未接続」処理の後に認証失敗を通知し直す
+            _mainThreadActions.Enqueue(() => OnSessionError?.Invoke(AuthErrorMessage));
         return IsConnected;
     }
 
@@ -192,6 +197,16 @@ public class GeminiLiveSession : MonoBehaviour
         }
 
         instruction.Append(CompanionMemoryUserNameApplier.BuildSystemInstructionAppendix());
+        MemoryData memory = CompanionMemoryManager.Instance != null ? CompanionMemoryManager.Instance.CurrentMemory : null;
+        if (memory != null && memory.profile.Count + memory.facts.Count > 0)
+        {
+            instruction.Append("\n\n# ユーザーについて覚えていること\n");
+            foreach (var entry in memory.profile)
+                instruction.Append("- ").Append(entry.key).Append(": ").Append(entry.value).Append('\n');
+            foreach (var fact in memory.facts)
+                instruction.Append("- ").Append(fact).Append('\n');
+        }
+
         instruction.Append(SituationModeStore.BuildSystemInstructionAppendix(SituationModeStore.Load()));
         instruction.Append(AffectionRatingStore.BuildSystemInstructionAppendix(AffectionRatingStore.Load()));
 
@@ -388,6 +403,7 @@ public class GeminiLiveSession : MonoBehaviour
         if (authFailed)
         {
             GeminiApiErrorLogger.Log(nameof(GeminiLiveSession), reason);
+            _authFailed = true;
             OnSessionError?.Invoke(AuthErrorMessage);
             GeminiApiKeyStore.NotifyAuthenticationFailed();
             return;

@@ -16,7 +16,7 @@ public class StandbyAnimationController : MonoBehaviour
     public const string DefaultStandbyResourceFolder = "Animations/Standby";
 
     /// <summary>Standby 表示の開始条件としてのステータス表示文言（LiveVoiceConversationController / LiveVoiceUiController と一致させる）。</summary>
-    public const string SpeechWaitStatus = "発話待ち";
+    public const string SpeechWaitStatus = "未接続";
 
     /// <summary>再接続中の表示文言。</summary>
     public const string ReconnectingStatus = "再接続中...";
