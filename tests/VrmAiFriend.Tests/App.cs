@@ -79,6 +79,8 @@ public sealed class App : IDisposable
 
     public void Dispose()
     {
+        // A character-set switch still running would leave its static busy flag set for the next test.
+        EngineLoop.RunUntil(() => !CharacterSetService.IsBusy, 30);
         EngineLoop.Reset();
     }
 
