@@ -18,19 +18,19 @@ public static class ConsoleCommands
                 System.Console.Write(UITreeDump.Dump(Root()));
                 break;
             case "click":
-                UITreeDump.Click(Find(rest));
+                Report(UITreeDump.Click(Find(rest)), verb, rest);
                 break;
             case "set":
             {
                 int space = rest.IndexOf(' ');
                 string name = space < 0 ? rest : rest.Substring(0, space);
-                UITreeDump.SetValue(Find(name), space < 0 ? "" : rest.Substring(space + 1));
+                Report(UITreeDump.SetValue(Find(name), space < 0 ? "" : rest.Substring(space + 1)), verb, rest);
                 break;
             }
             case "select":
             {
                 var parts = rest.Split(' ', 2);
-                UITreeDump.SelectListItem((ListView)Find(parts[0]), int.Parse(parts[1], CultureInfo.InvariantCulture));
+                Report(UITreeDump.SelectListItem((ListView)Find(parts[0]), int.Parse(parts[1], CultureInfo.InvariantCulture)), verb, rest);
                 break;
             }
             case "key":
@@ -54,6 +54,15 @@ public static class ConsoleCommands
             default:
                 System.Console.WriteLine($"[console] 不明なコマンド: {verb}");
                 break;
+        }
+    }
+
+    /// <summary>隠れている・無効・値が合わないなどで操作できなかったことを知らせる。</summary>
+    static void Report(bool done, string verb, string rest)
+    {
+        if (!done)
+        {
+            System.Console.WriteLine($"[console] {verb} {rest}: 操作できません（非表示・無効、または値が合いません）");
         }
     }
 
