@@ -221,6 +221,7 @@ public class AivisSpeechJobTests
     {
         using (var app = App.Start())
         {
+            app.UntilLog("セッション準備完了", 20);
             app.Command("tool control_speech_volume {\"action\":\"set\"}");
             app.UntilLog("{\"result\":\"error\",\"message\":\"volume (0-100) is required for set\"}");
             app.Command("tool control_speech_volume {\"action\":\"louder\"}");

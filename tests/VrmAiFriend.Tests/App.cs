@@ -42,6 +42,12 @@ public sealed class App : IDisposable
         Scene.Build(s_services);
         var app = new App(path);
         app.Until(() => VrmMenuManagerReady(), 20);
+        if (apiKey == "standin-key")
+        {
+            // With the key the stand-in accepts, the program is up once the Live setup is complete.
+            app.Until(() => UnityEngine.Object.FindAnyObjectByType<GeminiLiveSession>()?.IsSetupComplete == true, 20);
+        }
+
         return app;
     }
 

@@ -23,6 +23,7 @@ static class TestEnvironment
         var dir = Path.Combine(Path.GetTempPath(), "VrmAiFriend.Tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+        SituationModeStore.Clear(); // the store caches the mode in a static, as a new process would not have it
         return dir;
     }
 

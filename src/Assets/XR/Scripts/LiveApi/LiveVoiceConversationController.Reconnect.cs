@@ -320,6 +320,8 @@ public class LiveVoiceReconnectHandler
         _host.lipSyncSetup?.RefreshLipSyncForCurrentModel();
         _host._isStarting = false;
         _host._startupAiConnectAttemptFinished = true;
+        if (_host._pendingReconnect)
+            await ReconnectManuallyAsync().ConfigureAwait(true);
     }
 
     internal async Task StopConversationAsync()
