@@ -43,10 +43,6 @@ namespace UniVRM10
         public static ExpressionKey Blink => CreateFromPreset(ExpressionPreset.blink);
         public static ExpressionKey BlinkLeft => CreateFromPreset(ExpressionPreset.blinkLeft);
         public static ExpressionKey BlinkRight => CreateFromPreset(ExpressionPreset.blinkRight);
-        public static ExpressionKey LookUp => CreateFromPreset(ExpressionPreset.lookUp);
-        public static ExpressionKey LookDown => CreateFromPreset(ExpressionPreset.lookDown);
-        public static ExpressionKey LookLeft => CreateFromPreset(ExpressionPreset.lookLeft);
-        public static ExpressionKey LookRight => CreateFromPreset(ExpressionPreset.lookRight);
         public static ExpressionKey Neutral => CreateFromPreset(ExpressionPreset.neutral);
 
         public bool Equals(ExpressionKey other) =>

@@ -1,5 +1,5 @@
 // Stand-in for Unity's coroutine and async types (Unity 6): YieldInstruction, Coroutine, WaitForSeconds (scaled
-// Time), WaitForSecondsRealtime, WaitForEndOfFrame, WaitUntil, WaitWhile, CustomYieldInstruction, AsyncOperation
+// Time), WaitForSecondsRealtime, WaitForEndOfFrame, WaitUntil, CustomYieldInstruction, AsyncOperation
 // (completed on the main thread), and Awaitable.MainThreadAsync.
 using System;
 using System.Collections;
@@ -13,14 +13,13 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Root;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
         internal int m_WaitFrame;
         internal float m_Until;
         internal bool m_Done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Root = routine; m_Stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Stack.Push(routine); }
     }
 
     public sealed class WaitForSeconds : YieldInstruction
@@ -64,18 +63,10 @@ namespace UnityEngine
         public override bool keepWaiting => !m_Predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         Action<AsyncOperation> m_Completed;
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
 
         // Added after completion, a handler is called at once (as in Unity).
         public event Action<AsyncOperation> completed

@@ -214,7 +214,7 @@ namespace UnityEngine
 
         static void Deactivate(Behaviour b, bool stopCoroutines)
         {
-            if (stopCoroutines && b is MonoBehaviour mb) StopCoroutines(mb, null);
+            if (stopCoroutines && b is MonoBehaviour mb) StopCoroutines(mb);
             if (b.m_Live) { b.m_Live = false; Send(b, Msg.OnDisable); }
         }
 
@@ -285,10 +285,10 @@ namespace UnityEngine
         // ---- coroutines ----
         internal static void AddCoroutine(Coroutine c) { s_coroutines.Add(c); Step(c); }
 
-        internal static void StopCoroutines(MonoBehaviour owner, IEnumerator routine)
+        internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (var c in s_coroutines)
-                if (c.m_Owner == (object)owner && (routine == null || c.m_Root == routine)) c.m_Done = true;
+                if (c.m_Owner == (object)owner) c.m_Done = true;
         }
 
         static bool Ready(Coroutine c)

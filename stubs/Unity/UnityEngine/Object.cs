@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Object (Unity 6): Unity's null rules (a destroyed object equals null and is false),
-// name, instance id, Destroy at the end of the frame, DestroyImmediate, Instantiate (a GameObject is cloned with its
+// name, Destroy at the end of the frame, DestroyImmediate, Instantiate (a GameObject is cloned with its
 // children and components, serialized fields copied shallowly with references inside the clone remapped), DontDestroyOnLoad and
 // the Find*ByType searches over the live GameObjects.
 using System;
@@ -25,7 +25,6 @@ namespace UnityEngine
 
         Object NameOwner => this is Component c && c.m_GameObject is not null ? c.m_GameObject : this;
         public string name { get => NameOwner.m_Name; set => NameOwner.m_Name = value ?? ""; }
-        public int GetInstanceID() => m_InstanceID;
 
         static bool Alive(Object o) => o is not null && !o.m_Destroyed;
         public static implicit operator bool(Object exists) => Alive(exists);
@@ -58,8 +57,6 @@ namespace UnityEngine
             var all = EngineLoop.FindObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
             return all.Count > 0 ? (T)all[0] : null;
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAnyObjectByType<T>(findObjectsInactive);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             EngineLoop.FindObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include).ConvertAll(o => (T)o).ToArray();

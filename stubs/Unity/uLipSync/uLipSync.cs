@@ -7,7 +7,6 @@ namespace uLipSync
 {
     public class LipSyncInfo
     {
-        public string phoneme;
         public float volume;
         public Dictionary<string, float> phonemeRatios = new Dictionary<string, float>();
     }

@@ -97,12 +97,6 @@ namespace UnityEngine
             _pausedPos = Position; _paused = true;
         }
 
-        public void UnPause()
-        {
-            if (!_paused) return;
-            _offset = _pausedPos; _startReal = Now; _paused = false;
-        }
-
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)

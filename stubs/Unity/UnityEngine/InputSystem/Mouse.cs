@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.InputSystem.Mouse (Input System 1.x): position, scroll, left/right buttons.
+// Stand-in for UnityEngine.InputSystem.Mouse (Input System 1.x): position, scroll, left button.
 // Example-facing (not Unity API), thread-safe:
 //   Mouse.current.MoveTo(float x, float y)           sets position (screen pixels, origin bottom-left); it persists.
 //   Mouse.current.ClickForOneFrame(float x, float y) moves there and presses leftButton for the next frame
@@ -15,7 +15,6 @@ namespace UnityEngine.InputSystem
         public Vector2Control position { get; } = new Vector2Control();
         public Vector2Control scroll { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
-        public ButtonControl rightButton { get; } = new ButtonControl();
 
         public void MoveTo(float x, float y) => position.Set(new Vector2(x, y));
         public void ClickForOneFrame(float x, float y) { MoveTo(x, y); leftButton.PressForOneFrame(); }

@@ -44,7 +44,6 @@ namespace UnityEngine.Networking
     {
         internal byte[] m_Data;
         public byte[] data => m_Data;
-        public string contentType { get; set; }
         public virtual void Dispose() { }
     }
 
@@ -111,7 +110,6 @@ namespace UnityEngine.Networking
                 if (uploadHandler?.data != null)
                 {
                     message.Content = new ByteArrayContent(uploadHandler.data);
-                    if (!string.IsNullOrEmpty(uploadHandler.contentType)) message.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
                 }
                 foreach (var h in m_Headers)
                     if (!message.Headers.TryAddWithoutValidation(h.Key, h.Value) && message.Content != null)

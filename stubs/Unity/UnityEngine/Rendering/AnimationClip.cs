@@ -12,7 +12,6 @@ namespace UnityEngine
     public sealed class AnimationClip : Object
     {
         public float length { get; internal set; } = 1f;
-        public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
         public bool isLooping { get; internal set; }
         public bool legacy { get; set; }

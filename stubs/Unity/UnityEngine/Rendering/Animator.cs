@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Animator, AnimatorStateInfo, AnimatorClipInfo, Avatar (Unity 6): clips have no curves, so
 // each advance writes the humanoid bones' rest rotations back (as Unity writes the pose before LateUpdate); it runs
-// the state machine of its controller's single layer. Setting a controller starts its first state. Play /
-// CrossFade (and the InFixedTime forms) go to a state by name or hash; a cross-fade keeps the next state (and
+// the state machine of its controller's single layer. Setting a controller starts its first state.
+// PlayInFixedTime / CrossFadeInFixedTime go to a state by name or hash; a cross-fade keeps the next state (and
 // IsInTransition) for the transition's length. Each frame start (EngineLoop.FrameStarted) an active and enabled
 // animator advances normalizedTime by Time.deltaTime * speed / length, where length is that of the clip playing for
 // the state (the override controller's clip for the state's clip, else the state's clip, else 1 s); Update(dt)
@@ -11,8 +11,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorUpdateMode { Normal = 0, Fixed = 1, UnscaledTime = 2 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
 
     public class Avatar : Object
     {
@@ -29,7 +27,6 @@ namespace UnityEngine
         public float length { get; internal set; }
         public bool loop { get; internal set; }
         public float speed { get; internal set; }
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == fullPathHash || h == shortNameHash; }
     }
 
     public struct AnimatorClipInfo
@@ -71,8 +68,6 @@ namespace UnityEngine
         public bool isInitialized => _controller != null && gameObject.activeInHierarchy;
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
 
         /// <summary>Stand-in hook: the humanoid bone map (GetBoneTransform reads it); gives the animator a human avatar.</summary>
         public void SetHumanBones(Dictionary<HumanBodyBones, Transform> bones)
@@ -134,26 +129,11 @@ namespace UnityEngine
             _fadeDuration = seconds;
         }
 
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            var s = Target(stateNameHash, layer);
-            if (s != null) Go(s, normalizedTime);
-        }
-
         public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) => PlayInFixedTime(StringToHash(stateName), layer, fixedTime);
         public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity)
         {
             var s = Target(stateNameHash, layer);
             if (s != null) Go(s, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / LengthOf(s));
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
-            CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            var s = Target(stateHashName, layer);
-            if (s != null) Fade(s, normalizedTransitionDuration * (_current != null ? LengthOf(_current.State) : 1f), normalizedTimeOffset);
         }
 
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>

@@ -115,7 +115,5 @@ namespace UnityEngine
             get => clip == null ? null : this[clip.name];
             set { if (clip != null) this[clip.name] = value; }
         }
-
-        public int overridesCount => States.Where(s => s.Clip != null).Select(s => s.Clip.name).Distinct().Count();
     }
 }

@@ -1,14 +1,12 @@
-// Stand-in for UnityEngine.Camera, CameraClearFlags and Ray (Unity 6): renders nothing. Camera.main is the first
+// Stand-in for UnityEngine.Camera and Ray (Unity 6): renders nothing. Camera.main is the first
 // active and enabled camera whose GameObject is tagged "MainCamera", else the first active and enabled camera.
 // Points are projected by a pinhole perspective from the camera's transform (looking along its +z, fieldOfView
-// vertical), onto a screen of pixelWidth x pixelHeight (Screen, or the target texture) with the origin bottom-left.
+// vertical), onto a screen of pixelWidth x pixelHeight (the Screen) with the origin bottom-left.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public struct Ray
     {
         Vector3 _direction;
@@ -22,7 +20,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         static readonly List<Camera> s_all = new List<Camera>();
-        float? _aspect;
 
         public Camera() { lock (s_all) s_all.Add(this); }
 
@@ -47,16 +44,11 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect { get => _aspect ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => _aspect = value; }
-        public void ResetAspect() => _aspect = null;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+        public float aspect => (float)pixelWidth / Math.Max(1, pixelHeight);
 
         float TanHalf => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 

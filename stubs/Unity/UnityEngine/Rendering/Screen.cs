@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Screen and QualitySettings (Unity 6): a headless screen of the size given by the settings
-// UNITY_SCREEN_WIDTH / UNITY_SCREEN_HEIGHT (default 1280 x 720) at 96 dpi; quality settings are only stored.
+// UNITY_SCREEN_WIDTH / UNITY_SCREEN_HEIGHT (default 1280 x 720); quality settings are only stored.
 using System;
 
 namespace UnityEngine
@@ -11,7 +11,6 @@ namespace UnityEngine
 
         public static int width { get; } = Setting("UNITY_SCREEN_WIDTH", 1280);
         public static int height { get; } = Setting("UNITY_SCREEN_HEIGHT", 720);
-        public static float dpi => 96f;
     }
 
     public static class QualitySettings

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Texture / Texture2D / RenderTexture (Unity 6): sizes, settings and (for Texture2D) the
-// encoded image bytes that LoadImage kept plus pixels set through SetPixel(s). Nothing is decoded or drawn:
+// encoded image bytes that LoadImage kept plus pixels set through SetPixel. Nothing is decoded or drawn:
 // ReadPixels and Blit carry no pixel data, so a read-back texture encodes as blank.
 using System;
 using System.Collections.Generic;
@@ -8,16 +8,12 @@ using System.IO;
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
     }
 
     public sealed class Texture2D : Texture
@@ -36,20 +32,10 @@ namespace UnityEngine
 
         internal void SetImage(int w, int h, byte[] encoded) { width = w; height = h; Encoded = encoded; _pixels = null; }
 
-        public Color GetPixel(int x, int y) =>
-            _pixels == null ? default : _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color[] GetPixels() => _pixels != null ? (Color[])_pixels.Clone() : new Color[width * height];
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             Pixels()[y * width + x] = color;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != width * height) throw new ArgumentException("SetPixels: array size does not match the texture");
-            Array.Copy(colors, Pixels(), colors.Length);
         }
 
         Color[] Pixels() { Encoded = null; return _pixels ??= new Color[width * height]; }

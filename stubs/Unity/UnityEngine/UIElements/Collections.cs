@@ -1,7 +1,7 @@
 // Stand-in for UI Toolkit ScrollView and ListView (Unity 6). ScrollView: an inner content container, scroller
-// visibility, mode, scrollOffset and ScrollTo. ListView: makeItem / bindItem / unbindItem / destroyItem over itemsSource,
-// one item element per item under its content (no virtualization), selection with selectedIndicesChanged and
-// selectionChanged, SetSelection(WithoutNotify), ClearSelection, Rebuild, RefreshItems, RefreshItem.
+// visibility, mode, scrollOffset and ScrollTo. ListView: makeItem / bindItem / unbindItem over itemsSource,
+// one item element per item under its content (no virtualization), selection with selectedIndicesChanged,
+// SetSelection(WithoutNotify), ClearSelection, Rebuild, RefreshItems, RefreshItem.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,19 +52,15 @@ namespace UnityEngine.UIElements
         public Func<VisualElement> makeItem { get; set; }
         public Action<VisualElement, int> bindItem { get; set; }
         public Action<VisualElement, int> unbindItem { get; set; }
-        public Action<VisualElement> destroyItem { get; set; }
         public IList itemsSource { get => _itemsSource; set { _itemsSource = value; RefreshItems(); } }
         public float fixedItemHeight { get; set; } = 22f;
         public CollectionVirtualizationMethod virtualizationMethod { get; set; }
         public SelectionType selectionType { get; set; } = SelectionType.Single;
         public event Action<IEnumerable<int>> selectedIndicesChanged;
-        public event Action<IEnumerable<object>> selectionChanged;
 
         int Count => _itemsSource?.Count ?? 0;
         public int selectedIndex { get => _selection.Count > 0 ? _selection[0] : -1; set => SetSelection(value); }
         public IEnumerable<int> selectedIndices => _selection.ToArray();
-        public object selectedItem => selectedIndex >= 0 && selectedIndex < Count ? _itemsSource[selectedIndex] : null;
-        public IEnumerable<object> selectedItems => _selection.Where(i => i < Count).Select(i => _itemsSource[i]).ToArray();
 
         public void SetSelection(int index) => SetSelection(index < 0 ? Array.Empty<int>() : new[] { index });
         public void SetSelection(IEnumerable<int> indices) => Select(indices, true);
@@ -81,13 +77,12 @@ namespace UnityEngine.UIElements
             MarkSelected();
             if (!notify) return;
             selectedIndicesChanged?.Invoke(selectedIndices);
-            selectionChanged?.Invoke(selectedItems);
         }
 
         /// Unbinds and drops the item elements, then makes and binds one element per item of itemsSource.
         public void Rebuild()
         {
-            for (int i = 0; i < _items.Count; i++) { unbindItem?.Invoke(_items[i], i); destroyItem?.Invoke(_items[i]); }
+            for (int i = 0; i < _items.Count; i++) unbindItem?.Invoke(_items[i], i);
             _items.Clear();
             _scroll.Clear();
             for (int i = 0; i < Count; i++)

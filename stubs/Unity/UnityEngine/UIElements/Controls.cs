@@ -1,8 +1,8 @@
 // Stand-in for the UI Toolkit controls (Unity 6): TextElement, Label, Button (clicked runs on a ClickEvent), BaseField<T>
 // (value setter sends ChangeEvent<T> when the value changes, SetValueWithoutNotify, label), TextInputBaseField<T>,
 // TextField, IntegerField, Toggle, RadioButton, RadioButtonGroup (choices become child RadioButtons; int value, -1 none),
-// BaseSlider<T> / Slider / SliderInt (value clamped to the range), DropdownField (choices, index <-> value), Foldout,
-// Image, Box and TemplateContainer. No drawing: the state is what a user would see.
+// BaseSlider<T> / Slider / SliderInt (value clamped to the range), DropdownField (choices, index <-> value),
+// Image and TemplateContainer. No drawing: the state is what a user would see.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -247,35 +247,11 @@ namespace UnityEngine.UIElements
         internal override string ValueText => value == null ? "(none)" : UITreeDump.Quote(value);
     }
 
-    public class Foldout : BaseField<bool>
-    {
-        readonly VisualElement _content = new VisualElement { name = "unity-content" };
-        public Foldout() : base(null)
-        {
-            hierarchy.Add(_content);
-            SetValueWithoutNotify(true);
-            RegisterCallback<ClickEvent>(e => { if (e.target == this && enabledInHierarchy) value = !value; });
-        }
-        public string text { get; set; }
-        public override VisualElement contentContainer => _content;
-        public override void SetValueWithoutNotify(bool newValue)
-        {
-            base.SetValueWithoutNotify(newValue);
-            _content.style.display = newValue ? DisplayStyle.Flex : DisplayStyle.None;
-        }
-    }
 
     public class Image : VisualElement
     {
         public Texture image { get; set; }
     }
 
-    public class Box : VisualElement { }
-
-    public class TemplateContainer : VisualElement
-    {
-        public TemplateContainer() { }
-        public TemplateContainer(string templateId) { this.templateId = templateId; }
-        public string templateId { get; }
-    }
+    public class TemplateContainer : VisualElement { }
 }

@@ -1,14 +1,7 @@
 // Stand-in for UI Toolkit events (Unity 6): EventBase with its propagation flags, EventBase<T>.GetPooled, EventCallback,
 // ChangeEvent<T>, ClickEvent, KeyDownEvent, FocusInEvent / FocusOutEvent, GeometryChangedEvent, INotifyValueChanged<T>
-// with Register/UnregisterValueChangedCallback; plus UnityEngine.EventModifiers. Events are plain objects (no pool);
+// with Register/UnregisterValueChangedCallback. Events are plain objects (no pool);
 // VisualElement.SendEvent dispatches them (trickle down from the root, the target, then bubble up).
-using System;
-
-namespace UnityEngine
-{
-    [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
-}
 
 namespace UnityEngine.UIElements
 {
@@ -21,12 +14,7 @@ namespace UnityEngine.UIElements
         public virtual bool bubbles => true;
         public virtual bool tricklesDown => true;
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
-        public long timestamp { get; } = Environment.TickCount64;
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() => isPropagationStopped = isImmediatePropagationStopped = true;
-        public void PreventDefault() => isDefaultPrevented = true;
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
@@ -53,22 +41,6 @@ namespace UnityEngine.UIElements
     public sealed class KeyDownEvent : EventBase<KeyDownEvent>
     {
         public KeyCode keyCode { get; private set; }
-        public char character { get; private set; }
-        public EventModifiers modifiers { get; private set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => Application.platform == RuntimePlatform.OSXPlayer ? commandKey : ctrlKey;
-
-        public static KeyDownEvent GetPooled(char c, KeyCode keyCode, EventModifiers modifiers)
-        {
-            var e = GetPooled();
-            e.character = c;
-            e.keyCode = keyCode;
-            e.modifiers = modifiers;
-            return e;
-        }
     }
 
     public sealed class FocusInEvent : EventBase<FocusInEvent>

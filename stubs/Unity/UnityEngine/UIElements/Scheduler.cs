@@ -1,5 +1,5 @@
 // Stand-in for the UI Toolkit scheduler (Unity 6): VisualElement.schedule.Execute returning an
-// IVisualElementScheduledItem (StartingIn, Every, Until, Pause, Resume, ExecuteLater) and TimerState. Items run in
+// IVisualElementScheduledItem (StartingIn, Until) and TimerState. Items run in
 // real time at the end of each frame (EngineLoop.FrameEnded) while their element is attached to a panel; the same
 // frame-end pass sends GeometryChangedEvent to the elements that listen for it when their layout changed.
 using System;
@@ -25,11 +25,7 @@ namespace UnityEngine.UIElements
     {
         VisualElement element { get; }
         bool isActive { get; }
-        void Resume();
-        void Pause();
-        void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
-        IVisualElementScheduledItem Every(long intervalMs);
         IVisualElementScheduledItem Until(Func<bool> stopCondition);
     }
 
@@ -51,9 +47,8 @@ namespace UnityEngine.UIElements
     internal sealed class ScheduledItem : IVisualElementScheduledItem
     {
         readonly Action<TimerState> _action;
-        long _start, _delay, _interval, _lastRun = -1;
+        long _start, _delay, _lastRun = -1;
         int _armed;
-        bool _repeat;
         Func<bool> _until;
 
         internal ScheduledItem(VisualElement element, Action<TimerState> action) { this.element = element; _action = action; }
@@ -69,9 +64,7 @@ namespace UnityEngine.UIElements
         }
 
         public void Pause() { isActive = false; UIElementsRuntime.Remove(this); }
-        public void ExecuteLater(long delayMs) { _delay = delayMs; if (isActive) Arm(); else Resume(); }
         public IVisualElementScheduledItem StartingIn(long delayMs) { _delay = delayMs; return this; }
-        public IVisualElementScheduledItem Every(long intervalMs) { _interval = Math.Max(intervalMs, 0); _repeat = true; return this; }
         public IVisualElementScheduledItem Until(Func<bool> stopCondition) { _until = stopCondition; return this; }
         void Arm() { _start = UIElementsRuntime.Now; _lastRun = -1; _armed++; }
 
@@ -79,13 +72,13 @@ namespace UnityEngine.UIElements
         {
             if (!isActive || element.panel == null) return;
             if (_until != null && _until()) { Pause(); return; }
-            if (now < (_lastRun < 0 ? _start + _delay : _lastRun + _interval)) return;
+            if (now < (_lastRun < 0 ? _start + _delay : _lastRun)) return;
             int armed = _armed;
             try { _action?.Invoke(new TimerState { start = _start, now = now }); }
             catch (Exception e) { Debug.LogException(e); }
             if (armed != _armed) return;
             _lastRun = now;
-            if (!_repeat) Pause();
+            Pause();
         }
     }
 

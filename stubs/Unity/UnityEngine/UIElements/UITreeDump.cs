@@ -45,7 +45,6 @@ namespace UnityEngine.UIElements
                 TextElement t => t.enableRichText ? PlainText(t.text) : t.text,
                 Toggle t => t.text,
                 RadioButton r => r.text,
-                Foldout f => f.text,
                 _ => null,
             };
             if (!string.IsNullOrEmpty(text)) sb.Append(' ').Append(Quote(text));

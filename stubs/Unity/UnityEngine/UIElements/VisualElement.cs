@@ -119,7 +119,6 @@ namespace UnityEngine.UIElements
         public void Clear() => contentContainer.hierarchy.Clear();
         public void RemoveFromHierarchy() => _parent?.hierarchy.Remove(this);
         public void BringToFront() => Move(p => p.Add(this));
-        public void SendToBack() => Move(p => p.Insert(0, this));
         void Move(Action<List<VisualElement>> put) { if (_parent == null) return; _parent._children.Remove(this); put(_parent._children); }
 
         public readonly struct Hierarchy
@@ -173,8 +172,6 @@ namespace UnityEngine.UIElements
         public void RemoveFromClassList(string className) => _classes.Remove(className);
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         public bool ClassListContains(string className) => _classes.Contains(className);
-        public void ClearClassList() => _classes.Clear();
-        public IEnumerable<string> GetClasses() => _classes.ToArray();
         public bool enabledSelf => _enabledSelf;
         public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
         public void SetEnabled(bool value) => _enabledSelf = value;
@@ -277,7 +274,6 @@ namespace UnityEngine.UIElements
             e.currentTarget = this;
             foreach (var c in _callbacks.Where(c => c.phase == phase && c.type == e.GetType()).ToArray())
             {
-                if (e.isImmediatePropagationStopped) return;
                 try { c.run(e); }
                 catch (Exception ex) { Debug.LogException(ex); }
             }

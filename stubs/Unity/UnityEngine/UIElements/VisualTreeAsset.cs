@@ -28,7 +28,7 @@ namespace UnityEngine.UIElements
 
         public TemplateContainer Instantiate()
         {
-            var container = new TemplateContainer(name);
+            var container = new TemplateContainer();
             CloneTree(container);
             return container;
         }
@@ -70,9 +70,6 @@ namespace UnityEngine.UIElements
             "ScrollView" => new ScrollView(),
             "ListView" => new ListView(),
             "Image" => new Image(),
-            "Foldout" => new Foldout(),
-            "Box" => new Box(),
-            "TemplateContainer" => new TemplateContainer(),
             _ => new VisualElement(),
         };
 
@@ -94,7 +91,6 @@ namespace UnityEngine.UIElements
                     if (e is TextElement t) t.text = v;
                     else if (e is Toggle toggle) toggle.text = v;
                     else if (e is RadioButton radio) radio.text = v;
-                    else if (e is Foldout foldout) foldout.text = v;
                     break;
                 case "low-value":
                     if (e is Slider s1) s1.lowValue = Number(v); else if (e is SliderInt i1) i1.lowValue = (int)Number(v);
