@@ -23,7 +23,13 @@ static class TestEnvironment
         var dir = Path.Combine(Path.GetTempPath(), "VrmAiFriend.Tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
-        SituationModeStore.Clear(); // the store caches the mode in a static, as a new process would not have it
+        // The talk-mode store keeps the mode and the time of its last change in statics; a new process starts without them.
+        SituationModeStore.Clear();
+        typeof(SituationModeStore).GetField("_lastChangeRealtime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+            .SetValue(null, -999f);
+        // The memory extraction clock is read once from its file and then kept in a static.
+        typeof(CompanionMemoryExtractionClock).GetField("_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+            .SetValue(null, false);
         return dir;
     }
 
