@@ -21,7 +21,7 @@ public static class Program
         var reader = new Thread(() => ReadCommands(services)) { IsBackground = true, Name = "console" };
         reader.Start();
         EngineLoop.Run();
-        services.Dispose();
+        services?.Dispose();
         return 0;
     }
 
