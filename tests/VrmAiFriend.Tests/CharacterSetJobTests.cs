@@ -11,10 +11,15 @@ public class CharacterSetJobTests
     public void HomeListSelectsAFixedCharacterAndSwitchesTheWholeSet()
     {
         using var app = App.Start();
+        MenuJobTests.Connected(app);
+        app.Command("tool set_situation_mode {\"mode\":\"focus\"}");
+        app.Until(() => MenuJobTests.Text(app, "situation-mode-badge") == "集中");
         app.Click("tab-personality");
         Assert.Equal(new[] { "アイ", "ミャー", "はるか", "ヒロ" }, MenuJobTests.Rows(app, "character-home-list"));
         app.Click("ミャー");
         app.Until(() => CharacterSetStore.GetSelectedSetId() == "preset-miku" && !CharacterSetService.IsBusy, 20);
+        Assert.Equal("雑談", MenuJobTests.Text(app, "situation-mode-badge"));   // ミャー's stored mode
+        Assert.Equal("ミャー", app.Q<DropdownField>("character-set-dropdown").value);
 
         Assert.Equal("AvatarSample_D_VRM00", Object.FindAnyObjectByType<UniVRM10.Vrm10Instance>().name);
         CharacterConfigStore.TryLoad(out _, out string aiName, out _, out _, out _, out _, out _);
@@ -27,20 +32,30 @@ public class CharacterSetJobTests
     }
 
     [Fact]
-    public void CharacterSetIsCreatedWithANameAndDeletedWithItsMemory()
+    public void CharacterSetIsCreatedWithANameKeptOverARestartAndDeletedWithItsMemory()
     {
-        using var app = App.Start();
+        string first;
+        using (var before = App.Start())
+        {
+            before.Click("tab-personality");
+            before.Click("ヒロ");
+            before.Until(() => CharacterSetStore.GetSelectedSetId() == "preset-hiro" && !CharacterSetService.IsBusy, 20);
+            before.Click("character-set-create");
+            before.Set("character-set-name-modal-input", "マイセット");
+            before.Click("character-set-name-modal-save");
+            first = before.DataPath;
+        }
+
+        using var app = App.Start(prepareData: path => TestEnvironment.CopyData(first, path));
         MenuJobTests.Connected(app);
-        app.Click("tab-personality");
-        app.Click("character-set-create");
-        app.Set("character-set-name-modal-input", "マイセット");
-        app.Click("character-set-name-modal-save");
         Assert.True(CharacterSetStore.TryFindByDisplayName("マイセット", out var created));
+        Assert.Equal("AvatarSample_Z_VRM00", Object.FindAnyObjectByType<UniVRM10.Vrm10Instance>().name);   // ヒロ's look was saved with it
         Assert.Equal("マイセット", app.Q<DropdownField>("character-set-dropdown").value);
 
         string memory = Path.Combine(app.DataPath, "companion_memory", created.id + ".json");
         Directory.CreateDirectory(Path.GetDirectoryName(memory));
         File.WriteAllText(memory, "{}");
+        app.Click("tab-personality");
         app.Click("character-set-delete");
         app.Click("modal-confirm");
         Assert.False(CharacterSetStore.TryGetSet(created.id, out _));

@@ -49,6 +49,13 @@ public class ConversationJobTests : IDisposable
         using var app = App.Start(apiKey: null);
         app.Until(() => app.Shown("api-key-modal-overlay"));
         Assert.Equal("APIキー未設定", Status(app));
+        MenuJobTests.OpenSettings(app, "記憶");   // a change that reconnects, with no key
+        app.Click("personality-clear-memory");
+        app.Click("modal-confirm");
+        app.Until(() => MenuJobTests.Text(app, "modal-body").Contains("再接続に失敗しました"));
+        app.Run(0.5f);
+        Assert.Equal("未接続", Status(app));   // no key was refused
+        app.Click("modal-confirm");
         app.Set("api-key-modal-input", "wrong-key");
         app.Click("api-key-modal-save");
         app.Until(() => Status(app) == "認証失敗" && app.Shown("api-key-modal-overlay"));

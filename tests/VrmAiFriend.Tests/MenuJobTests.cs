@@ -116,6 +116,8 @@ public class MenuJobTests
         app.Click("character-system-prompt-save");
         Assert.Equal("あなたは猫です。", File.ReadAllText(CharacterConfigStore.GetSystemInstructionFilePath()));
         Assert.Equal("あなたは猫です。", Text(app, "character-system-prompt-viewer"));
+        CharacterConfigStore.TryLoadBuiltinBackup(out _, out _, out _, out _, out _, out _, out string kept);
+        Assert.Equal("あなたは猫です。", kept);   // アイ's set keeps the edit for the next switch back
         app.Until(() => Reconnects(app) == 1, 20);   // the conversation reconnects with the new instruction
 
         app.Click("character-system-prompt-reset");

@@ -132,15 +132,8 @@ public class PersonalityMemoryJobTests
             app.Run(0.3f);
         }
 
-        using var next = App.Start(prepareData: path =>
-        {
-            foreach (string file in Directory.GetFiles(first, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(path, Path.GetRelativePath(first, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to, true);
-            }
-        });
+        Assert.Contains("たろう", File.ReadAllText(Path.Combine(first, "character_config.json")));   // the learned name is in the active settings
+        using var next = App.Start(prepareData: path => TestEnvironment.CopyData(first, path));
         next.UntilLog("セッション準備完了", 20);
         MemoryData memory = CompanionMemoryManager.Instance.CurrentMemory;
         Assert.Equal("たろう", memory.ToProfileDictionary()["名前"]);

@@ -33,6 +33,17 @@ static class TestEnvironment
         return dir;
     }
 
+    /// <summary>Copies a data folder into another, as the program finds it on its next start.</summary>
+    public static void CopyData(string from, string to)
+    {
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target, true);
+        }
+    }
+
     /// <summary>A loopback HTTP server on a free port (closed by the next Fresh); returns its base URL.</summary>
     public static string Serve(Func<HttpListenerRequest, (int status, string body)> answer)
     {

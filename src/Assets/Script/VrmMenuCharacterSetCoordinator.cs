@@ -41,6 +41,7 @@ public sealed class VrmMenuCharacterSetCoordinator
             {
                 menuView?.RefreshPersonalitySectionFromStore();
                 menuView?.RefreshCharacterMenuHome();
+                menuView?.RefreshCharacterSetDropdown();
                 menuView?.TryPlayCharacterSetTestPhrase();
             }
 

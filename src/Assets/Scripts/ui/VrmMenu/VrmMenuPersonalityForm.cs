@@ -742,6 +742,7 @@ internal sealed class VrmMenuPersonalityForm
 
         _view._characterMenuController = new CharacterMenuController(_view, manager);
         _view._characterMenuController.Bind(_view._personalityPanel);
+        RefreshCharacterSetDropdown();
         ConversationLogService.LoadSelectedSet();
     }
 

@@ -63,7 +63,7 @@ public class GeminiLiveSession : MonoBehaviour
         var apiKey = GeminiApiKeyStore.LoadKey();
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            _mainThreadActions.Enqueue(() => OnSessionError?.Invoke("API キー未設定"));
+            // キー未設定の表示は呼び出し側が行う（認証失敗ではない）。
             return false;
         }
 

@@ -41,10 +41,19 @@ public static class CharacterConfigStore
         public string systemInstruction = string.Empty;
     }
 
-    /// <summary>保存済み設定を読みます。無ければ既定値を返して false。system_instruction はファイルを優先します。</summary>
+    /// <summary>
+    /// 保存済み設定を読みます。まだ無ければ選択中のセットの設定を現在の設定として保存します。
+    /// 読めなければ既定値を返して false。system_instruction はファイルを優先します。
+    /// </summary>
     public static bool TryLoad(out string userName, out string aiName, out string aiGender, out int aiAge, out string otherInstructions, out PersonalityData personality, out string systemInstruction)
     {
-        bool ok = TryRead(Path.Combine(Application.persistentDataPath, FileName), out userName, out aiName, out aiGender, out aiAge, out otherInstructions, out personality, out systemInstruction);
+        string configPath = Path.Combine(Application.persistentDataPath, FileName);
+        if (!File.Exists(configPath) && CharacterSetStore.TryGetSet(CharacterSetStore.GetSelectedSetId(), out CharacterSetStore.CharacterSet set) && set != null)
+        {
+            Write(FileName, set.userName, set.aiName, set.aiGender, set.aiAge, set.otherInstructions, set.personality, set.systemInstruction);
+        }
+
+        bool ok = TryRead(configPath, out userName, out aiName, out aiGender, out aiAge, out otherInstructions, out personality, out systemInstruction);
         string path = GetSystemInstructionFilePath();
         if (File.Exists(path))
         {

@@ -768,6 +768,7 @@ public static class CharacterSetStore
             isPreset = false,
             appearanceKind = useHub ? AppearanceHub : AppearanceBundled,
             hubModelId = useHub ? hubId : string.Empty,
+            bundledVrmRelativePath = useHub ? string.Empty : CharacterSetStartupAppearance.ResolveBundledRelativePathForSelectedSet(),
             speakerName = speaker ?? string.Empty,
             styleName = styleName ?? string.Empty,
             styleId = styleId,

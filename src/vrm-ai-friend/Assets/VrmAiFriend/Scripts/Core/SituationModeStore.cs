@@ -82,7 +82,6 @@ public static class SituationModeStore
         _lastChangeRealtime = Time.realtimeSinceStartup;
         changed = true;
         resultMessage = "ok";
-        Changed?.Invoke(mode);
         return true;
     }
 
@@ -98,6 +97,7 @@ public static class SituationModeStore
 
         File.WriteAllText(path, JsonUtility.ToJson(data, true));
         _cachedMode = mode;
+        Changed?.Invoke(mode);
     }
 
     public static void Clear()
