@@ -96,16 +96,7 @@ public static class DesktopMenuBridge
             var action = command == HelpCommandId ? _onHelp : command == AboutCommandId ? _onAbout : null;
             if (action != null)
             {
-                try
-                {
-                    action();
-                }
-                catch (Exception ex)
-                {
-                    // ネイティブのメッセージループへ例外を流さない。
-                    Debug.LogException(ex);
-                }
-
+                action();
                 return IntPtr.Zero;
             }
         }
