@@ -197,23 +197,29 @@ public class MenuJobTests
     }
 
     [Fact]
-    public void BackgroundIsClearedResetAndPickedThroughTheMacOsDialog()
+    public void BackgroundIsShownClearedResetAndPickedThroughTheMacOsDialog()
     {
-        using var app = App.Start();
-        var view = ConversationBackgroundView.Instance;
-        object Texture() => typeof(ConversationBackgroundView).GetField("_texture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(view);
+        byte[] photo = new Texture2D(3, 2).EncodeToPNG();
+        using var app = App.Start(prepareData: dir =>
+        {
+            // as the picker saves it (the stand-in's JPEG encoder writes PNG bytes)
+            Directory.CreateDirectory(Path.Combine(dir, "backgrounds"));
+            File.WriteAllBytes(Path.Combine(dir, "backgrounds", "builtin-default.jpg"), photo);
+        });
+        GameObject Quad() => GameObject.Find("ConversationBackgroundQuad");   // only while shown
+        byte[] Shown() => ((Texture2D)Quad().GetComponent<MeshRenderer>().sharedMaterial.mainTexture).EncodeToPNG();
         OpenSettings(app, "背景");
-        Assert.Equal("既定", Text(app, "character-background-status"));
-        Assert.NotNull(Texture());
+        Assert.Equal("写真あり", Text(app, "character-background-status"));
+        Assert.Equal(photo, Shown());
 
         app.Click("character-background-clear");
         Assert.Equal("未設定", Text(app, "character-background-status"));
-        Assert.Null(Texture());
+        Assert.Null(Quad());
         app.Click("character-background-reset");
         Assert.Equal("既定", Text(app, "character-background-status"));
         Assert.True(ConversationBackgroundStore.TryResolveActiveImagePath(out string path));
         Assert.Equal("bg1.png", Path.GetFileName(path));
-        Assert.NotNull(Texture());
+        Assert.Equal(File.ReadAllBytes(path), Shown());
 
         app.Click("character-background-pick");   // osascript is macOS only: no file is picked here
         Assert.Contains("StandaloneFilePicker: macOS ファイル選択失敗", app.Log);

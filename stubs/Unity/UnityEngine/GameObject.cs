@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.GameObject (Unity 6): a named node with a Transform and components. AddComponent honours
 // [RequireComponent] and [DisallowMultipleComponent] and sends Awake/OnEnable at once when the object is active;
 // SetActive sends OnEnable/OnDisable through the hierarchy; GetComponent(s)(InChildren/InParent), Find, layer, tag,
-// scene.name ("Main", or "DontDestroyOnLoad").
+// scene.name ("Main", or "DontDestroyOnLoad"). CreatePrimitive makes only a quad: a GameObject "Quad" with a
+// MeshRenderer holding a default material (no mesh or collider).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -18,6 +19,8 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine
 {
+    public enum PrimitiveType { Quad = 5 }
+
     public sealed class GameObject : Object
     {
         internal readonly List<Component> m_Components = new List<Component>();
@@ -43,6 +46,13 @@ namespace UnityEngine
             bool was = activeInHierarchy;
             m_ActiveSelf = value;
             if (was != activeInHierarchy) EngineLoop.ActiveChanged(this, !was);
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material("Default-Material");
+            return go;
         }
 
         public static GameObject Find(string name)

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Shader / Material / MaterialPropertyBlock (Unity 6): colour properties kept by id.
+// Stand-in for UnityEngine.Shader / Material / MaterialPropertyBlock (Unity 6): colour properties kept by id, and a
+// material's main texture.
 // Shader.PropertyToID gives each name one id for the life of the process. A material has a property once it (or its
 // copy source) was given a value; its shader declares none.
 using System.Collections.Generic;
@@ -36,10 +37,14 @@ namespace UnityEngine
     {
         internal readonly ShaderValues Values = new ShaderValues();
 
+        internal Material(string name) { this.name = name; }
+
         public Material(Material source)
         {
-            name = source.name; Values.CopyFrom(source.Values);
+            name = source.name; mainTexture = source.mainTexture; Values.CopyFrom(source.Values);
         }
+
+        public Texture mainTexture { get; set; }
 
         public bool HasProperty(int nameID) => Values.Colors.ContainsKey(nameID);
         public Color GetColor(int nameID) => Values.Colors.TryGetValue(nameID, out var c) ? c : default;
