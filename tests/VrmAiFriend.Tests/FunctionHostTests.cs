@@ -60,10 +60,15 @@ public class FunctionHostTests
     {
         TestEnvironment.Fresh();
         var host = new GameObject("Conversation").AddComponent<AssistantFunctionHost>();
-        AssistantFunctionSettingsStore.SetEnabled(AssistantFunctionFeature.Todo, false);
-        var responses = Call(host, "[{\"id\":\"a\",\"name\":\"add_todo\",\"args\":{\"text\":\"牛乳を買う\"}}]");
+        foreach (var feature in new[] { AssistantFunctionFeature.Todo, AssistantFunctionFeature.Expression,
+                     AssistantFunctionFeature.SituationMode, AssistantFunctionFeature.Timer, AssistantFunctionFeature.Mute })
+            AssistantFunctionSettingsStore.SetEnabled(feature, false);
+        var responses = Call(host, "[{\"id\":\"a\",\"name\":\"add_todo\",\"args\":{\"text\":\"牛乳を買う\"}}," +
+                                   "{\"id\":\"b\",\"name\":\"start_timer\",\"args\":{\"duration_seconds\":5}}]");
         Assert.Equal("unknown function", responses["a"].GetProperty("message").GetString());
+        Assert.Equal("unknown function", responses["b"].GetProperty("message").GetString());
         Assert.Empty(CharacterTodoStore.GetAllTodos());
-        Assert.DoesNotContain("add_todo", host.BuildToolsJsonFragment());
+        foreach (var name in new[] { "add_todo", "set_expression", "set_situation_mode", "start_timer", "list_timers", "cancel_timer", "mute_microphone" })
+            Assert.DoesNotContain("\"name\":\"" + name + "\"", host.BuildToolsJsonFragment());
     }
 }

@@ -169,11 +169,15 @@ public sealed class AssistantFunctionHost : MonoBehaviour
             (enablePoseFunctionCalling && AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Pose))
             || (enableDanceFunctionCalling && AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Dance))
             || enableMediaFunctionCalling));
-        _functionRegistry.Register(new SetExpressionFunction(() => enableExpressionFunctionCalling));
-        _functionRegistry.Register(new SetSituationModeFunction(() => enableSituationModeFunctionCalling));
-        _functionRegistry.Register(new StartTimerFunction(() => enableTimerFunctionCalling, () => _oneShotTimerService));
-        _functionRegistry.Register(new ListTimersFunction(() => enableTimerFunctionCalling, () => _oneShotTimerService));
-        _functionRegistry.Register(new CancelTimerFunction(() => enableTimerFunctionCalling, () => _oneShotTimerService));
+        _functionRegistry.Register(new SetExpressionFunction(() =>
+            enableExpressionFunctionCalling && AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Expression)));
+        _functionRegistry.Register(new SetSituationModeFunction(() =>
+            enableSituationModeFunctionCalling && AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.SituationMode)));
+        Func<bool> timerEnabled = () =>
+            enableTimerFunctionCalling && AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Timer);
+        _functionRegistry.Register(new StartTimerFunction(timerEnabled, () => _oneShotTimerService));
+        _functionRegistry.Register(new ListTimersFunction(timerEnabled, () => _oneShotTimerService));
+        _functionRegistry.Register(new CancelTimerFunction(timerEnabled, () => _oneShotTimerService));
         _functionRegistry.Register(new AddTodoFunction(() => AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Todo)));
         _functionRegistry.Register(new ListTodosFunction(() => AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Todo)));
         _functionRegistry.Register(new CompleteTodoFunction(() => AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Todo)));
@@ -198,7 +202,8 @@ public sealed class AssistantFunctionHost : MonoBehaviour
         _functionRegistry.Register(new ControlMediaFunction(() => enableMediaFunctionCalling));
         _functionRegistry.Register(new ControlSpeechVolumeFunction(() => enableMediaFunctionCalling));
 			_functionRegistry.Register(new QuitAppFunction(() => enableQuitFunctionCalling));
-        _functionRegistry.Register(new MuteMicrophoneFunction(() => enableMuteFunctionCalling));
+        _functionRegistry.Register(new MuteMicrophoneFunction(() =>
+            enableMuteFunctionCalling && AssistantFunctionSettingsStore.IsEnabled(AssistantFunctionFeature.Mute)));
         return _functionRegistry;
     }
 
