@@ -98,7 +98,7 @@ public class AssistantFunctionJobTests
         Assert.Equal(new[] { "国際宇宙ステーションに新しい実験棟", "欧州で記録的な暖冬 スキー場に影響" },
             news.GetProperty("items").EnumerateArray().Select(i => S(i, "title")));
         Assert.Equal("国際宇宙ステーションに新しい実験棟", S(Tool(app, "open_yahoo_news_article", "{\"title_query\":\"宇宙ステーション\"}"), "title"));
-        Assert.Equal("欧州で記録的な暖冬 スキー場に影響", S(Tool(app, "open_yahoo_news_article", "{\"title_query\":\"2\"}"), "title"));
+        Assert.Equal("欧州で記録的な暖冬 スキー場に影響", S(Tool(app, "open_yahoo_news_article", "{\"title_query\":\"2番の記事\"}"), "title"));
         Assert.Equal(2, Regex.Matches(app.Log, @"\[Application\.OpenURL\] https://news\.yahoo\.co\.jp/pickup/\d+").Count);
     }
 

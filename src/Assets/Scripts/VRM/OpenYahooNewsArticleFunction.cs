@@ -14,7 +14,7 @@ public sealed class OpenYahooNewsArticleFunction : AssistantFunction
     public const string FunctionName = "open_yahoo_news_article";
 
     private static readonly string[] ArgKeys = { "title_query" };
-    private static readonly Regex IndexPattern = new Regex(@"^(\d+)\s*(番目|番|件目|つ目)?$");
+    private static readonly Regex IndexPattern = new Regex(@"^(\d+)\s*(番目|番|件目|つ目)?(の記事)?$");
 
     private readonly Func<bool> _isEnabled;
 
