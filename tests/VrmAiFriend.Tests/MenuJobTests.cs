@@ -108,8 +108,7 @@ public class MenuJobTests
         using var app = App.Start();
         Connected(app);
         OpenSettings(app, "指示文");
-        string bundled = File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "VrmAiFriend", "system_instruction.txt"));
-        Assert.Equal(bundled, Text(app, "character-system-prompt-viewer"));
+        Assert.Equal(CharacterSetPresetCatalog.CreateAiFactory().systemInstruction, Text(app, "character-system-prompt-viewer"));   // the text of the first setup
 
         app.Click("character-system-prompt-edit");
         app.Set("character-system-prompt-editor", "あなたは猫です。");

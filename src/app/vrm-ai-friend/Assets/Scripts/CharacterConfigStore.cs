@@ -51,6 +51,10 @@ public static class CharacterConfigStore
         if (!File.Exists(configPath) && CharacterSetStore.TryGetSet(CharacterSetStore.GetSelectedSetId(), out CharacterSetStore.CharacterSet set) && set != null)
         {
             Write(FileName, set.userName, set.aiName, set.aiGender, set.aiAge, set.otherInstructions, set.personality, set.systemInstruction);
+            if (!File.Exists(GetSystemInstructionFilePath()))
+            {
+                WriteSystemInstruction(set.systemInstruction);
+            }
         }
 
         bool ok = TryRead(configPath, out userName, out aiName, out aiGender, out aiAge, out otherInstructions, out personality, out systemInstruction);
