@@ -47,7 +47,7 @@ public static class Program
 
             if (verb == "user" || verb == "tool" || verb == "drop")
             {
-                services.Command(line);
+                services?.Command(line);
                 continue;
             }
 
