@@ -135,6 +135,7 @@ public sealed class CharacterMenuController
         BuildHomeRows();
         BuildSettingsGrid();
         ShowHome();
+        ApplyScreenVisibility();
     }
 
     public void ShowHome()
