@@ -30,4 +30,14 @@ public class TodoTests
         Assert.Single(CharacterTodoStore.GetAllTodos("other-set"));
         Assert.Equal(2, Directory.GetFiles(dir, "character_todos_*.json").Length);
     }
+
+    [Fact]
+    public void AnUnreadableTodoFileIsCopiedAsideBeforeTheNextAddReplacesIt()
+    {
+        string path = Path.Combine(TestEnvironment.Fresh(), "character_todos_other-set.json");
+        const string cutOff = "{\"items\":[{\"id\":\"a1\",\"text\":\"牛乳を買う\"";
+        File.WriteAllText(path, cutOff);
+        Assert.True(CharacterTodoStore.TryAdd("歯医者の予約", null, out _, out _, "other-set"));
+        Assert.Equal(cutOff, File.ReadAllText(path + ".bak"));
+    }
 }

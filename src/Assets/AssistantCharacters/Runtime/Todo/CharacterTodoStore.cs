@@ -225,6 +225,15 @@ public static class CharacterTodoStore
         catch (Exception ex)
         {
             Debug.LogWarning("CharacterTodoStore: 読み込み失敗: " + ex.Message);
+            try
+            {
+                File.Copy(path, path + ".bak", true);
+            }
+            catch (Exception copyEx)
+            {
+                Debug.LogWarning("CharacterTodoStore: 退避コピーに失敗しました: " + copyEx.Message);
+            }
+
             return new TodoFile { items = Array.Empty<TodoEntry>() };
         }
     }
