@@ -152,8 +152,9 @@ public sealed class AmbientCareDetector
 
         if (pendingAge >= SpikePendingTimeoutSeconds)
         {
+            var alreadyEmitted = _suddenLoudEmittedForSpike;
             ClearSpikePending();
-            if (!_suddenLoudEmittedForSpike)
+            if (!alreadyEmitted)
             {
                 return AmbientCareEventKind.SuddenLoud;
             }
