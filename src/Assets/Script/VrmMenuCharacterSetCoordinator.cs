@@ -166,6 +166,14 @@ public sealed class VrmMenuCharacterSetCoordinator
             return;
         }
 
+        if (menuView.IsPersonalityFormDirty)
+        {
+            _host.StartRoutine(
+                _personalityCoordinator.ApplyPersonalityThenContinueCoroutine(
+                    () => SaveCharacterSet(displayName, existingId)));
+            return;
+        }
+
         menuView.PersistCurrentAivisSelectionToStore();
 
         if (!menuView.TryCollectPersonalityData(
