@@ -312,7 +312,7 @@ public class MicrophonePcmCapture : MonoBehaviour
             }
         }
 
-        if (maxFreq > 96000)
+        if (frequency > 96000)
         {
             return false;
         }
