@@ -153,7 +153,7 @@ using UnityEngine;
             float target = DefaultMeterFullScaleRms;
             if (_sessionPeakRms > 0f)
             {
-                target = Mathf.Max(target, _sessionPeakRms * PeakToFullScaleHeadroom);
+                target = _sessionPeakRms * PeakToFullScaleHeadroom;
             }
 
             return Mathf.Clamp(target, MinMeterFullScaleRms, MaxMeterFullScaleRms);
