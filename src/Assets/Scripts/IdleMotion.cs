@@ -339,6 +339,7 @@ public class IdleMotion : MonoBehaviour
                 if (!played)
                 {
                     Debug.LogWarning($"IdleMotion: '{clip.name}' を再生できませんでした。Animator Controller に反映してください。");
+                    yield return null;
                     break;
                 }
 
