@@ -13,6 +13,10 @@ public static class MacOsWindowMenuBridge
     private static Action _onTransparencyToggle;
     private static Action _onHelp;
 
+    // ネイティブ側が保持する関数ポインタの寿命を保つため、デリゲートを静的に保持する。
+    private static readonly NativeMenuCallback TransparencyCallback = HandleNativeTransparencyToggle;
+    private static readonly NativeMenuCallback HelpCallback = HandleNativeHelp;
+
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void NativeMenuCallback();
 
@@ -53,8 +57,8 @@ public static class MacOsWindowMenuBridge
         try
         {
             MacOsWindowMenu_Install(
-                HandleNativeTransparencyToggle,
-                HandleNativeHelp,
+                TransparencyCallback,
+                HelpCallback,
                 appName ?? "VrmAiFriend",
                 appVersion ?? string.Empty);
         }
