@@ -300,7 +300,7 @@ public class VrmExpressionController : MonoBehaviour
             return;
         }
 
-        if (GetMaxDisplayWeight() <= 0.001f && _activeKey.Equals(ExpressionKey.Neutral))
+        if (_activeKey.Equals(ExpressionKey.Neutral) && (GetMaxDisplayWeight() <= 0.001f || _fadeCoroutine != null))
             return;
 
         if (Time.realtimeSinceStartup - _lastSpeakingRealtime < idleNeutralSeconds)
