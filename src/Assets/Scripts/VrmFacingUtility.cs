@@ -8,7 +8,9 @@ public static class VrmFacingUtility
         if (modelRoot == null)
             return;
 
-        var vrm = modelRoot.GetComponent<Vrm10Instance>() ?? modelRoot.GetComponentInChildren<Vrm10Instance>();
+        var vrm = modelRoot.GetComponent<Vrm10Instance>();
+        if (vrm == null)
+            vrm = modelRoot.GetComponentInChildren<Vrm10Instance>();
         if (vrm == null)
             return;
 
