@@ -786,7 +786,7 @@ public sealed class VrmMenuAppearanceSwitcher
 
     private void TransferComponents(GameObject source, GameObject target)
     {
-        Animator srcAnim = source.GetComponentInChildren<Animator>();
+        Animator srcAnim = source.GetComponentInChildren<Animator>(true);
         Animator dstAnim = target.GetComponentInChildren<Animator>();
 
         if (srcAnim != null && dstAnim != null)
