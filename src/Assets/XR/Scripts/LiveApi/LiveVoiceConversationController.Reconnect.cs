@@ -146,7 +146,15 @@ public class LiveVoiceReconnectHandler
             return;
         }
 
-        bool connected = await AttemptSpeechTriggeredReconnectAsync().ConfigureAwait(true);
+        bool connected = false;
+        try
+        {
+            connected = await AttemptSpeechTriggeredReconnectAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            Debug.LogWarning($"LiveVoiceConversationController: 発話トリガー再接続で例外が発生しました: {ex.Message}");
+        }
         _host._isReconnecting = false;
 
         if (connected)
@@ -298,7 +306,17 @@ public class LiveVoiceReconnectHandler
         Debug.Log("<color=cyan>LiveVoiceConversationController: Gemini Live 接続を開始します...</color>");
         _host.NotifyGeminiLiveConnectionStatus("接続中...");
 
-        if (!await _host.geminiSession.ConnectAsync().ConfigureAwait(true))
+        bool startConnected = false;
+        try
+        {
+            startConnected = _host.geminiSession != null && await _host.geminiSession.ConnectAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            Debug.LogWarning($"LiveVoiceConversationController: 接続開始に失敗しました: {ex.Message}");
+        }
+
+        if (!startConnected)
         {
             _host._isStarting = false;
             _host._startupAiConnectAttemptFinished = true;
@@ -541,6 +559,14 @@ public class LiveVoiceReconnectHandler
     internal async Task<bool> ReconnectAfterConfigSaveAsync()
     {
         await ReconnectManuallyAsync().ConfigureAwait(true);
+        float setupWait = 0f;
+        while (!_host._sessionReady && setupWait < 15f && !_host._userStoppedSession
+            && (_host._isReconnecting || _host._isStarting || _host._pendingReconnect
+                || (_host.geminiSession != null && _host.geminiSession.IsConnected)))
+        {
+            setupWait += Time.unscaledDeltaTime;
+            await Task.Yield();
+        }
         return _host._sessionReady;
     }
 }
