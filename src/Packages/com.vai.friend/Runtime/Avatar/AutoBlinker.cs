@@ -21,11 +21,21 @@ public class AutoBlinker : MonoBehaviour
     private float nextBlinkTime;
     private bool isBlinking = false;
     private Coroutine blinkCoroutine;
+    private bool hasStarted = false;
 
     private void Start()
     {
         ResetNextBlinkTime();
         StartCoroutine(MonitorModelLifecycleLoop());
+        hasStarted = true;
+    }
+
+    private void OnEnable()
+    {
+        if (hasStarted)
+        {
+            StartCoroutine(MonitorModelLifecycleLoop());
+        }
     }
 
     private IEnumerator MonitorModelLifecycleLoop()
