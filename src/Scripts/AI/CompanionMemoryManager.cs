@@ -268,10 +268,16 @@ public class CompanionMemoryManager : MonoBehaviour
             }
 
             MemoryData target = IsActive(key) ? _memory : ReadMemory(key);
-            bool changed = Merge(target, payload) && TryWriteMemory(key, target);
+            bool merged = Merge(target, payload);
+            bool changed = merged && TryWriteMemory(key, target);
             if (hasName)
             {
                 CompanionMemoryUserNameApplier.TryApply(key, userName);
+            }
+
+            if (merged && !changed)
+            {
+                return (MemoryExtractionApplyResult.Failed, false);
             }
 
             return (changed ? MemoryExtractionApplyResult.ExtractedNewFacts : MemoryExtractionApplyResult.NoNewFacts, changed);
