@@ -171,23 +171,8 @@ public sealed class MacMediaControlService : IMediaControlService
             //   ・再生中なのに Play すると停止する
             //   ・停止中なのに Play すると再生できない
             //   といった副作用が発生する）。
-            // query=null ならメディアキーを併送（次へ／前へ／再生など多くの環境で効く）。
-            bool fromCatalog = !string.IsNullOrWhiteSpace(query)
-                || (!string.IsNullOrEmpty(detail)
-                    && (detail.StartsWith("playlist=", StringComparison.Ordinal)
-                        || detail.StartsWith("track=", StringComparison.Ordinal)
-                        || detail.StartsWith("artist_library=", StringComparison.Ordinal)));
-            if (!fromCatalog)
-            {
-                bool mediaKeyOk = TryPostMediaKey(nxKeyType);
-                message = mediaKeyOk
-                    ? $"controlled {app} via AppleScript; media key also sent"
-                    : $"controlled {app} via AppleScript";
-            }
-            else
-            {
-                message = $"controlled {app} via AppleScript";
-            }
+            // query=null でも AppleScript で操作できた場合はメディアキーを併送しない（同じ操作が二重に効くため）。
+            message = $"controlled {app} via AppleScript";
             if (!string.IsNullOrEmpty(detail))
             {
                 message += $" ({detail})";
