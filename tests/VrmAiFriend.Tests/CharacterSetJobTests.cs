@@ -93,6 +93,20 @@ public class CharacterSetJobTests
     }
 
     [Fact]
+    public void SavedSetsOutliveAVersionTwoFileAndAnUnreadableFileIsCopiedAside()
+    {
+        TestEnvironment.Fresh();
+        string path = CharacterSetStore.GetFilePath();
+        File.WriteAllText(path, "{\"version\":2,\"userSets\":[{\"id\":\"user-x\",\"displayName\":\"X\"}]}");
+        Assert.True(CharacterSetStore.TryGetSet("user-x", out _));
+
+        const string cutOff = "{\"version\":3,\"userSets\":[{\"id\":\"user-x\"";
+        File.WriteAllText(path, cutOff);
+        CharacterSetStore.SetSelectedSetId("preset-hiro");
+        Assert.Equal(cutOff, File.ReadAllText(path + ".bak"));
+    }
+
+    [Fact]
     public void FactoryResetReturnsAFixedCharacterToItsStart()
     {
         using var app = App.Start(prepareData: dir =>

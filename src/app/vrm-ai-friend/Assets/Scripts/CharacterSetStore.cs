@@ -991,6 +991,15 @@ public static class CharacterSetStore
         catch (Exception ex)
         {
             Debug.LogWarning("CharacterSetStore: 読み込みに失敗しました: " + ex.Message);
+            try
+            {
+                File.Copy(path, path + ".bak", true);
+            }
+            catch (Exception copyEx)
+            {
+                Debug.LogWarning("CharacterSetStore: 退避コピーに失敗しました: " + copyEx.Message);
+            }
+
             return new StoreData();
         }
     }
@@ -1017,7 +1026,7 @@ public static class CharacterSetStore
             dirty = true;
         }
 
-        if (data.userSets != null && data.userSets.Length > 0)
+        if (data.version < 2 && data.userSets != null && data.userSets.Length > 0)
         {
             data.userSets = Array.Empty<CharacterSet>();
             dirty = true;
