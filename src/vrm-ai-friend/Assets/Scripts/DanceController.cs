@@ -83,6 +83,8 @@ public class DanceController : MonoBehaviour
 
         if (_playCoroutine != null)
         {
+            StopCoroutine(_playCoroutine);
+            _playCoroutine = null;
             StopDanceInternal(finishIdleTransition: false);
         }
 
