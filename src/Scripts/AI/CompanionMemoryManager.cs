@@ -439,6 +439,14 @@ public class CompanionMemoryManager : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogWarning("CompanionMemoryManager: 記憶の読み込みに失敗しました: " + e.Message);
+            try
+            {
+                File.Copy(path, path + ".bak", true);
+            }
+            catch (Exception copyEx)
+            {
+                Debug.LogWarning("CompanionMemoryManager: 退避コピーに失敗しました: " + copyEx.Message);
+            }
         }
 
         data ??= new MemoryData();
