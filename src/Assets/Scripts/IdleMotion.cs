@@ -82,6 +82,7 @@ public class IdleMotion : MonoBehaviour
     private int _trackedPlaybackStateHash;
     private string _trackedPlaybackStateName;
     private float _trackedClipPlayStartTime;
+    private bool _hasStarted;
 
     public bool IsAnimatorReady =>
         _animator != null && _animator.isInitialized && _overrideController != null;
@@ -225,6 +226,15 @@ public class IdleMotion : MonoBehaviour
         RefreshEnabledClips();
         _nextAnimationTime = Time.time + GetRandomInterval();
         StartCoroutine(MonitorAnimatorLifecycleLoop());
+        _hasStarted = true;
+    }
+
+    private void OnEnable()
+    {
+        if (_hasStarted)
+        {
+            StartCoroutine(MonitorAnimatorLifecycleLoop());
+        }
     }
 
     private IEnumerator MonitorAnimatorLifecycleLoop()
