@@ -107,10 +107,12 @@ public class TouchReactor : MonoBehaviour, ISerializationCallbackReceiver
         _danceController = GetComponent<DanceController>();
         _posePhotoController = GetComponent<PosePhotoController>();
         _expressionController = GetComponent<VrmExpressionController>();
-        _standbyAnimationController = GetComponent<StandbyAnimationController>()
-                                      ?? FindAnyObjectByType<StandbyAnimationController>();
-        _liveVoice = GetComponent<LiveVoiceConversationController>()
-                     ?? FindAnyObjectByType<LiveVoiceConversationController>();
+        _standbyAnimationController = GetComponent<StandbyAnimationController>();
+        if (_standbyAnimationController == null)
+            _standbyAnimationController = FindAnyObjectByType<StandbyAnimationController>();
+        _liveVoice = GetComponent<LiveVoiceConversationController>();
+        if (_liveVoice == null)
+            _liveVoice = FindAnyObjectByType<LiveVoiceConversationController>();
 
         // 各タッチターゲットのアセットを解決
         foreach (var target in touchTargets)
