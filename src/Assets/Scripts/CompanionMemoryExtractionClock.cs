@@ -123,8 +123,8 @@ public static class CompanionMemoryExtractionClock
 
         try
         {
-            Data device = new Data { entries = entries.ToArray() };
-            File.WriteAllText(GetFilePath(), JsonUtility.ToJson(device, true));
+            Data data = new Data { entries = entries.ToArray() };
+            File.WriteAllText(GetFilePath(), JsonUtility.ToJson(data, true));
         }
         catch (Exception e)
         {
