@@ -852,17 +852,17 @@ public class IdleMotion : MonoBehaviour
         for (int giveUp = 0; giveUp < 30 && _animator != null; giveUp++)
         {
             SkinnedMeshRenderer[] renderers = _animator.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            bool portReady = false;
+            bool hasActiveRenderer = false;
             foreach (SkinnedMeshRenderer smr in renderers)
             {
                 if (smr != null && smr.enabled && smr.gameObject.activeInHierarchy)
                 {
-                    portReady = true;
+                    hasActiveRenderer = true;
                     break;
                 }
             }
 
-            if (portReady)
+            if (hasActiveRenderer)
             {
                 break;
             }
