@@ -849,7 +849,7 @@ public class IdleMotion : MonoBehaviour
     private IEnumerator InitializeAfterAnimatorReady()
     {
         // 有効なメッシュが現れるまでフレームを進める（最大 30 フレーム）。
-        for (int giveUp = 0; giveUp < 30 && _animator != null; giveUp++)
+        for (int frame = 0; frame < 30 && _animator != null; frame++)
         {
             SkinnedMeshRenderer[] renderers = _animator.GetComponentsInChildren<SkinnedMeshRenderer>(true);
             bool hasActiveRenderer = false;
