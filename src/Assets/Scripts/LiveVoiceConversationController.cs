@@ -404,7 +404,7 @@ public float LastUserInputTranscriptionRealtime => _lastInputTranscriptionRealti
             Instance = this;
 
         Application.runInBackground = true;
-        _micPreRollBuffer = new MicPreRollRingBuffer(micPreRollMilliseconds, 16000);
+        _micPreRollBuffer = new MicPreRollRingBuffer(micPreRollMilliseconds, MicrophonePcmCapture.InputSampleRate);
         _proactiveAiController = new LiveVoiceProactiveAiController(this);
         _playbackInterruptHandler = new LiveVoicePlaybackInterruptHandler(this);
         _micEchoCalibration = new LiveVoiceMicEchoCalibration(this);
