@@ -290,7 +290,7 @@ public sealed class WikipediaLookupService
                 cancellationToken
             );
             WikipediaCharacterBlockExtractor.CharacterBlock block =
-                WikipediaCharacterBlockExtractor.TryExtract(charText, focus, 1000);
+                WikipediaCharacterBlockExtractor.TryExtract(charText, focus, WikipediaRelevance.ToolExtractMaxChars);
             if (block != null && !string.IsNullOrWhiteSpace(block.Body))
             {
                 string matchedTitleA = charSection.Line + " / " + block.Heading;
