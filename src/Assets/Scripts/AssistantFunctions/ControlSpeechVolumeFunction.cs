@@ -111,13 +111,13 @@ public sealed class ControlSpeechVolumeFunction : AssistantFunction
 
         if (normalizedAction == "volume_up" || normalizedAction == "up")
         {
-            RespondAdjust(ctx, call, callId, 6, "volume_up");
+            RespondAdjust(ctx, call, callId, AivisSpeechVolumeControl.StepPercent, "volume_up");
             return;
         }
 
         if (normalizedAction == "volume_down" || normalizedAction == "down")
         {
-            RespondAdjust(ctx, call, callId, -6, "volume_down");
+            RespondAdjust(ctx, call, callId, -AivisSpeechVolumeControl.StepPercent, "volume_down");
             return;
         }
 
