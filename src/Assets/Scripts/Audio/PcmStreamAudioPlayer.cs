@@ -108,7 +108,7 @@ public class PcmStreamAudioPlayer : MonoBehaviour
             return;
         }
 
-        SetPlaybackPitch(1.1f);
+        SetPlaybackPitch(LiveVoiceSelectionStore.DefaultPlaybackPitch);
     }
 
     /// <summary>推論中: 受信スレッドからキューにのみ入れる</summary>
