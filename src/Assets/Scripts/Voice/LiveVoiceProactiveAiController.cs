@@ -92,8 +92,8 @@ public class LiveVoiceProactiveAiController
     public void ResetProactiveAiSettingsToDefaults()
     {
         _host.proactiveAiEnabled = true;
-        _host.chatInactivityMinutes = 2f;
-        _host.workSupportInactivityMinutes = 5f;
+        _host.chatInactivityMinutes = ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
+        _host.workSupportInactivityMinutes = ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
         _host._proactiveCustomTopicsText = string.Empty;
         for (int index = 0; index < _host._proactivePresetTopicEnabled.Length; index++)
         {
@@ -107,8 +107,8 @@ public class LiveVoiceProactiveAiController
 
     public void ResetTalkModeInactivityMinutesToDefaults()
     {
-        _host.chatInactivityMinutes = 2f;
-        _host.workSupportInactivityMinutes = 5f;
+        _host.chatInactivityMinutes = ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
+        _host.workSupportInactivityMinutes = ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
         SaveProactiveAiSettingsToDisk();
     }
 
