@@ -283,13 +283,13 @@ public class MicrophonePcmCapture : MonoBehaviour
     {
         var attempts = new System.Collections.Generic.List<(string api, string display, int frequency)>(6);
 
-        string preferredPhysics = MicrophoneDeviceFilter.GetPreferredPhysicalDeviceName();
-        if (!string.IsNullOrEmpty(preferredPhysics))
+        string preferredPhysicalDevice = MicrophoneDeviceFilter.GetPreferredPhysicalDeviceName();
+        if (!string.IsNullOrEmpty(preferredPhysicalDevice))
         {
             // 48kHz から試し、送出時に 16kHz へ変換する
-            attempts.Add((preferredPhysics, preferredPhysics, 48000));
-            attempts.Add((preferredPhysics, preferredPhysics, 44100));
-            attempts.Add((preferredPhysics, preferredPhysics, InputSampleRate));
+            attempts.Add((preferredPhysicalDevice, preferredPhysicalDevice, 48000));
+            attempts.Add((preferredPhysicalDevice, preferredPhysicalDevice, 44100));
+            attempts.Add((preferredPhysicalDevice, preferredPhysicalDevice, InputSampleRate));
             return attempts;
         }
 
