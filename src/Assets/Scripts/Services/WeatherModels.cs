@@ -359,18 +359,18 @@ public sealed class JmaAreaCatalog
         }
 
         // 部分一致
-        List<AreaNode> officePartial = FindPartial(_class20s, query, stem);
-        if (officePartial.Count == 1)
+        List<AreaNode> class20Partial = FindPartial(_class20s, query, stem);
+        if (class20Partial.Count == 1)
         {
-            return FromClass20(officePartial[0], officePartial[0].Name);
+            return FromClass20(class20Partial[0], class20Partial[0].Name);
         }
-        if (officePartial.Count > 1)
+        if (class20Partial.Count > 1)
         {
-            if (TryUnifyClass20(officePartial, out AreaNode class10, out string unified))
+            if (TryUnifyClass20(class20Partial, out AreaNode class10, out string unified))
             {
-                return FromClass10(class10, unified, officePartial[0].Code);
+                return FromClass10(class10, unified, class20Partial[0].Code);
             }
-            return Ambiguous(CollectNames(officePartial));
+            return Ambiguous(CollectNames(class20Partial));
         }
 
         List<AreaNode> c15Partial = FindPartial(_class15s, query, stem);
@@ -383,14 +383,14 @@ public sealed class JmaAreaCatalog
             return Ambiguous(CollectNames(c15Partial));
         }
 
-        List<AreaNode> officePartial2 = FindPartial(_offices, query, stem);
-        if (officePartial2.Count == 1)
+        List<AreaNode> officePartial = FindPartial(_offices, query, stem);
+        if (officePartial.Count == 1)
         {
-            return FromOffice(officePartial2[0]);
+            return FromOffice(officePartial[0]);
         }
-        if (officePartial2.Count > 1)
+        if (officePartial.Count > 1)
         {
-            return Ambiguous(CollectNames(officePartial2));
+            return Ambiguous(CollectNames(officePartial));
         }
 
         return new WeatherAreaResolution { Ok = false, Error = WeatherErrorKind.AreaNotFound };
