@@ -438,7 +438,7 @@ public sealed class JmaAreaCatalog
     {
         class10 = default;
         displayName = null;
-        string officeCode = null;
+        string class10Code = null;
         string parentName = null;
         foreach (AreaNode ward in class20Hits)
         {
@@ -450,20 +450,20 @@ public sealed class JmaAreaCatalog
             {
                 return false;
             }
-            if (officeCode == null)
+            if (class10Code == null)
             {
-                officeCode = mid.Code;
+                class10Code = mid.Code;
                 class10 = mid;
                 parentName = sub.Name;
             }
-            else if (officeCode != mid.Code)
+            else if (class10Code != mid.Code)
             {
                 return false;
             }
         }
 
         displayName = parentName ?? class10.Name;
-        return officeCode != null;
+        return class10Code != null;
     }
 
     private WeatherAreaResolution FromClass20(AreaNode class20, string displayName)
