@@ -22,7 +22,7 @@ public sealed class AddTodoFunction : AssistantFunction
         "deadline",
     };
 
-    private static readonly string[] FireAtFormats =
+    private static readonly string[] DueAtFormats =
     {
         "yyyy-MM-dd'T'HH:mm:ss",
         "yyyy-MM-dd'T'HH:mm",
@@ -123,7 +123,7 @@ public sealed class AddTodoFunction : AssistantFunction
             return true;
         }
 
-        if (!DateTime.TryParseExact(text, FireAtFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed)
+        if (!DateTime.TryParseExact(text, DueAtFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed)
             && !DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed))
         {
             errorMessage = "invalid due_at format";
