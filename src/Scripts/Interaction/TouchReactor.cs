@@ -476,17 +476,17 @@ public class TouchReactor : MonoBehaviour, ISerializationCallbackReceiver
                     }
 
                     blendStartTime = Time.time;
-                    bool happy;
+                    bool played;
                     if (!continueChain)
                     {
-                        happy = _idleMotion.PlayTouchClipOnce(touchClip, touchAnimationCrossFadeDuration, false);
+                        played = _idleMotion.PlayTouchClipOnce(touchClip, touchAnimationCrossFadeDuration, false);
                     }
                     else
                     {
-                        happy = _idleMotion.PlayTouchClipOnce(touchClip, 0f, true);
+                        played = _idleMotion.PlayTouchClipOnce(touchClip, 0f, true);
                     }
 
-                    if (!happy)
+                    if (!played)
                     {
                         Debug.LogWarning($"TouchReactor: アニメーション '{touchClip.name}' を再生できませんでした。");
                         hasTouchAnimation = false;
