@@ -52,8 +52,8 @@ public static class CompanionMemoryExtractor
             return new System.ValueTuple<string, bool>(null, true);
         }
 
-        DateTime conversationJst = (conversationUtc ?? DateTime.UtcNow).ToUniversalTime();
-        string prompt = BuildExtractionPrompt(conversationTranscript, existingMemoryJson, conversationJst);
+        DateTime conversationTimeUtc = (conversationUtc ?? DateTime.UtcNow).ToUniversalTime();
+        string prompt = BuildExtractionPrompt(conversationTranscript, existingMemoryJson, conversationTimeUtc);
         var request = new GeminiRestRequest
         {
             Prompt = prompt,
