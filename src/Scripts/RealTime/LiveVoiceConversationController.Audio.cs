@@ -443,7 +443,7 @@ public class LiveVoicePlaybackInterruptHandler
         this._host._pendingMicChunks.Enqueue(pcm);
         this._host._pendingMicBytes += pcm.Length;
 
-        while (this._host._pendingMicBytes > 96000 && this._host._pendingMicChunks.Count > 0)
+        while (this._host._pendingMicBytes > LiveVoiceConversationController.MaxPendingMicBufferBytes && this._host._pendingMicChunks.Count > 0)
         {
             byte[] dropped = this._host._pendingMicChunks.Dequeue();
             this._host._pendingMicBytes -= dropped.Length;
