@@ -211,7 +211,7 @@ public class VrmMenuView : MonoBehaviour
     internal VisualElement _tabContent;
     internal Label _affectionRatingValueLabel;
     internal Label _affectionTierGuidanceLabel;
-    internal readonly Label[] _affectionHeartLabels = new Label[5];
+    internal readonly Label[] _affectionHeartLabels = new Label[AffectionRatingStore.HeartSlotCount];
     internal Button _affectionResetButton;
     internal AffectionRatingManager _affectionRatingManager;
     internal bool _emotionSectionWired;
