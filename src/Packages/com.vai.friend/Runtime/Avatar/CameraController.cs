@@ -87,10 +87,10 @@ public class CameraController : MonoBehaviour
     private void CaptureFactoryDefaultsFromScene()
     {
         // シーン配置に依存せず、常に既定の視点を工場出荷値とする
-        _defaultPositionY = 1f;
-        _defaultPositionZ = 10f;
-        _defaultPitchX = 3f;
-        _defaultYawY = 180f;
+        _defaultPositionY = CameraSettingsStore.DefaultPositionY;
+        _defaultPositionZ = CameraSettingsStore.DefaultPositionZ;
+        _defaultPitchX = CameraSettingsStore.DefaultPitchX;
+        _defaultYawY = CameraSettingsStore.DefaultYawY;
     }
 
     private bool TryHandleWheelZoom()
