@@ -101,7 +101,7 @@ public sealed class WeatherForecastService
             {
                 if (_instance == null)
                 {
-                    _instance = new WeatherForecastService(new UnityWeatherHttpClient(10));
+                    _instance = new WeatherForecastService(new UnityWeatherHttpClient(UnityWeatherHttpClient.DefaultTimeoutSeconds));
                 }
 
                 return _instance;
