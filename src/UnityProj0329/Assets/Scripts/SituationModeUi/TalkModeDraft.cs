@@ -41,8 +41,8 @@ public struct TalkModeDraft
         return new TalkModeDraft
         {
             Mode = SituationMode.Chat,
-            ChatMinutes = ClampMinutes(2f),
-            WorkMinutes = ClampMinutes(5f),
+            ChatMinutes = ClampMinutes(ProactiveAiSettingsStore.DefaultChatInactivityMinutes),
+            WorkMinutes = ClampMinutes(ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes),
         };
     }
 

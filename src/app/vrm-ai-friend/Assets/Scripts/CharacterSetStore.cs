@@ -56,8 +56,8 @@ public static class CharacterSetStore
         public string situationMode = SituationModeInfo.ToApiValue(SituationMode.Chat);
         public bool[] presetTopicEnabled;
         public string customTopicsText = string.Empty;
-        public float chatInactivityMinutes = 2f;
-        public float workSupportInactivityMinutes = 5f;
+        public float chatInactivityMinutes = ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
+        public float workSupportInactivityMinutes = ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
         public bool[] functionFeatureEnabled;
     }
 
@@ -72,8 +72,8 @@ public static class CharacterSetStore
         public string builtinSituationMode = SituationModeInfo.ToApiValue(SituationMode.Chat);
         public bool[] builtinPresetTopicEnabled;
         public string builtinCustomTopicsText = string.Empty;
-        public float builtinChatInactivityMinutes = 2f;
-        public float builtinWorkSupportInactivityMinutes = 5f;
+        public float builtinChatInactivityMinutes = ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
+        public float builtinWorkSupportInactivityMinutes = ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
         public bool[] builtinFunctionFeatureEnabled;
     }
 
@@ -684,8 +684,8 @@ public static class CharacterSetStore
         data.builtinSituationMode = SituationModeInfo.ToApiValue(SituationMode.Chat);
         data.builtinPresetTopicEnabled = ProactiveAiSettingsStore.CreateDefaultPresetTopicEnabled();
         data.builtinCustomTopicsText = string.Empty;
-        data.builtinChatInactivityMinutes = 2f;
-        data.builtinWorkSupportInactivityMinutes = 5f;
+        data.builtinChatInactivityMinutes = ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
+        data.builtinWorkSupportInactivityMinutes = ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
         data.builtinFunctionFeatureEnabled = AssistantFunctionSettingsStore.CreateDefaultFeatures();
         SaveData(data);
     }
@@ -844,8 +844,8 @@ public static class CharacterSetStore
                 out presetTopics,
                 out customTopicsText))
         {
-            chatInactivityMinutes = 2f;
-            workSupportInactivityMinutes = 5f;
+            chatInactivityMinutes = ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
+            workSupportInactivityMinutes = ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
             presetTopics = null;
             customTopicsText = string.Empty;
         }
@@ -895,8 +895,8 @@ public static class CharacterSetStore
             situationMode = NormalizeSituationModeApi(source.situationMode),
             presetTopicEnabled = NormalizePresetTopics(source.presetTopicEnabled),
             customTopicsText = source.customTopicsText ?? string.Empty,
-            chatInactivityMinutes = source.chatInactivityMinutes > 0f ? source.chatInactivityMinutes : 2f,
-            workSupportInactivityMinutes = source.workSupportInactivityMinutes > 0f ? source.workSupportInactivityMinutes : 5f,
+            chatInactivityMinutes = source.chatInactivityMinutes > 0f ? source.chatInactivityMinutes : ProactiveAiSettingsStore.DefaultChatInactivityMinutes,
+            workSupportInactivityMinutes = source.workSupportInactivityMinutes > 0f ? source.workSupportInactivityMinutes : ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes,
             functionFeatureEnabled = AssistantFunctionSettingsStore.NormalizeFeatures(source.functionFeatureEnabled)
         };
     }
@@ -922,13 +922,13 @@ public static class CharacterSetStore
     private static float ResolveBuiltinChatInactivityMinutes()
     {
         var data = LoadData();
-        return data.builtinChatInactivityMinutes > 0f ? data.builtinChatInactivityMinutes : 2f;
+        return data.builtinChatInactivityMinutes > 0f ? data.builtinChatInactivityMinutes : ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
     }
 
     private static float ResolveBuiltinWorkSupportInactivityMinutes()
     {
         var data = LoadData();
-        return data.builtinWorkSupportInactivityMinutes > 0f ? data.builtinWorkSupportInactivityMinutes : 5f;
+        return data.builtinWorkSupportInactivityMinutes > 0f ? data.builtinWorkSupportInactivityMinutes : ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
     }
 
     private static bool[] ResolveBuiltinFunctionFeatures()

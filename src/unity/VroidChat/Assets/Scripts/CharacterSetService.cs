@@ -439,10 +439,10 @@ public static class CharacterSetService
                 set != null ? set.presetTopicEnabled : null);
             float inactivityMinutes = set != null && set.chatInactivityMinutes > 0f
                 ? set.chatInactivityMinutes
-                : 2f;
+                : ProactiveAiSettingsStore.DefaultChatInactivityMinutes;
             float workSupportInactivityMinutes = set != null && set.workSupportInactivityMinutes > 0f
                 ? set.workSupportInactivityMinutes
-                : 5f;
+                : ProactiveAiSettingsStore.DefaultWorkSupportInactivityMinutes;
             string customTopicsText = set?.customTopicsText ?? string.Empty;
             ProactiveAiSettingsStore.Save(
                 true,
