@@ -4,7 +4,7 @@ using System.IO;
 using UnityEngine;
 
 /// <summary>
-/// キャラクターセットの永続化と取り込み（設計書 §6）。
+/// キャラクターセットの永続化と取り込み。
 /// ユーザーデータは <see cref="Application.persistentDataPath"/> に保存し、ビルド入れ替えで消えません。
 /// </summary>
 public static class CharacterSetStore
