@@ -107,8 +107,7 @@ public static class CharacterAppearanceDiagnostics
             && string.Equals(set.appearanceKind, "hub", StringComparison.OrdinalIgnoreCase)
             && !string.IsNullOrWhiteSpace(set.hubModelId))
         {
-            var cached = HubVrmLocalCache.Exists(set.hubModelId.Trim());
-            hubCache = cached.ToString();
+            hubCache = HubVrmLocalCache.Exists(set.hubModelId.Trim()).ToString();
         }
 
         _ = CharacterConfigStore.TryLoad(

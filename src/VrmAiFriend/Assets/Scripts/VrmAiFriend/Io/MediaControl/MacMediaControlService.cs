@@ -1494,8 +1494,7 @@ public sealed class MacMediaControlService : IMediaControlService
             return string.Empty;
         }
 
-        string q = query ?? artist;
-        return BuildPlaylistCandidatesHint(q);
+        return BuildPlaylistCandidatesHint(query ?? artist);
     }
 
     private static string BuildPlaylistCandidatesHint(string query)
