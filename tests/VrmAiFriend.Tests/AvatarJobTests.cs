@@ -6,7 +6,7 @@ using UnityEngine.InputSystem;
 using UniVRM10;
 using Xunit;
 
-/// <summary>The character on screen (issue 10): one test per job, then the rules they rest on.</summary>
+/// <summary>The character on screen: one test per job, then the rules they rest on.</summary>
 public class AvatarJobTests
 {
     static Vrm10Instance Model => Object.FindAnyObjectByType<Vrm10Instance>();
@@ -32,7 +32,6 @@ public class AvatarJobTests
         app.Until(() => !Find<VrmMenuView>().IsMenuVisible);
     }
 
-    // Job 1
     [Fact]
     public void SelectedSetsModelLoadsUnderPlayerFacingTheCameraAndSwitchesWithTheSet()
     {
@@ -51,7 +50,6 @@ public class AvatarJobTests
         Assert.Equal("Player", Model.transform.parent.name);
     }
 
-    // Job 2
     [Fact]
     public void IdleClipsChangeAndStandbyPosesRunWhileDisconnected()
     {
@@ -69,7 +67,6 @@ public class AvatarJobTests
             && Model.GetComponentInChildren<Renderer>().enabled);
     }
 
-    // Job 3
     [Fact]
     public void BlinkConversationExpressionAndLipSync()
     {
@@ -83,7 +80,6 @@ public class AvatarJobTests
         Assert.Equal(0f, MouthWeight);
     }
 
-    // Job 4
     [Fact]
     public void ClickOnTheHeadPlaysItsReactionSoundExpressionAndRaisesAffection()
     {
@@ -100,7 +96,6 @@ public class AvatarJobTests
         app.Until(() => !touch.IsReactionPlaying && Weight(ExpressionKey.Happy) == 0f);
     }
 
-    // Job 5
     [Fact]
     public void DanceAndPosePhotoModeStartAndStop()
     {
@@ -122,7 +117,6 @@ public class AvatarJobTests
         app.Until(() => !pose.IsPoseModeActive);
     }
 
-    // Job 6
     [Fact]
     public void WheelZoomAndAltArrowOrbitAreKeptPerSetAndReset()
     {
@@ -146,7 +140,6 @@ public class AvatarJobTests
         Assert.Equal((10f, 180f), (camera.PositionZ, camera.YawY));
     }
 
-    // Job 7
     [Fact]
     public void BodyHeadAndEyesFollowTheCursorFreezeWithFAndTheSettingPersists()
     {
@@ -170,7 +163,6 @@ public class AvatarJobTests
         Assert.Contains("\"trackMouseEnabled\":false", File.ReadAllText(Path.Combine(app.DataPath, "camera/builtin-default/mouse_track_settings.json")));
     }
 
-    // Job 8
     [Fact]
     public void EscapeTogglesTransparencyAndMenuAndClickThroughFollowsTheMenu()
     {

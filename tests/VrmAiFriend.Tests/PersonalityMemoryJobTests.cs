@@ -7,7 +7,7 @@ using UnityEngine.UIElements;
 using UniVRM10;
 using Xunit;
 
-/// <summary>Issue 9: personality, companion memory, affection and set switching, run through the menu as a user does.</summary>
+/// <summary>Personality, companion memory, affection and set switching, run through the menu as a user does.</summary>
 public class PersonalityMemoryJobTests
 {
     static MatchCollection Setups(App app) => Regex.Matches(app.Log, @"setup \S+, system instruction (\d+) chars");
