@@ -14,8 +14,8 @@ public class VroidHubJobTests
     /// <summary>A saved personality, so that choosing a model can rename the AI.</summary>
     static void SavedConfig(string _)
     {
-        CharacterConfigStore.ApplyDefaults(out var u, out var a, out var g, out var age, out var o, out var p, out var s);
-        CharacterConfigStore.Save(u, a, g, age, o, p, s);
+        CharacterConfigStore.ApplyDefaults(out var userName, out var aiName, out var aiGender, out var aiAge, out var otherInstructions, out var personality, out var systemInstruction);
+        CharacterConfigStore.Save(userName, aiName, aiGender, aiAge, otherInstructions, personality, systemInstruction);
     }
 
     static void ClickText(App app, string text) =>
