@@ -137,7 +137,7 @@ public class AvatarJobTests
 
         app.Click("tab-settings");
         app.Click("camera-reset");
-        Assert.Equal((10f, 180f), (camera.PositionZ, camera.YawY));
+        Assert.Equal((CameraSettingsStore.DefaultPositionZ, CameraSettingsStore.DefaultYawY), (camera.PositionZ, camera.YawY));
     }
 
     [Fact]
