@@ -12,10 +12,10 @@ public class AffectionTests
         manager.OnRatingChanged += r => announced = r;
 
         var up = manager.AdjustRatingBy(150);
-        Assert.Equal((100, true, true), (manager.Rating, up.RatingChanged, up.TierChanged));
-        Assert.Equal(100, announced);
+        Assert.Equal((AffectionRatingStore.MaxRating, true, true), (manager.Rating, up.RatingChanged, up.TierChanged));
+        Assert.Equal(AffectionRatingStore.MaxRating, announced);
         Assert.False(manager.AdjustRatingBy(5).RatingChanged);
-        Assert.Equal(0, manager.AdjustRatingBy(-500).NewRating);
+        Assert.Equal(AffectionRatingStore.MinRating, manager.AdjustRatingBy(-500).NewRating);
 
         manager.SwitchActiveSet("set-a");
         manager.AdjustRatingBy(40);
