@@ -175,7 +175,7 @@ internal sealed class VrmMenuCameraEmotionSection
         }
 
         manager.ResetToDefault();
-        RefreshAffectionRatingDisplay(0);
+        RefreshAffectionRatingDisplay(AffectionRatingStore.DefaultRating);
     }
 
     internal void EnsureAffectionRatingWired()
@@ -208,12 +208,12 @@ internal sealed class VrmMenuCameraEmotionSection
 
     public void RefreshAffectionRatingDisplay(int rating)
     {
-        rating = Mathf.Clamp(rating, 0, 100);
+        rating = Mathf.Clamp(rating, AffectionRatingStore.MinRating, AffectionRatingStore.MaxRating);
 
         if (_view._affectionRatingValueLabel != null)
         {
             _view._affectionRatingValueLabel.text =
-                $"{rating} / {100}（{AffectionRatingStore.GetTierDisplayName(rating)}）";
+                $"{rating} / {AffectionRatingStore.MaxRating}（{AffectionRatingStore.GetTierDisplayName(rating)}）";
         }
 
         if (_view._affectionTierGuidanceLabel != null)
