@@ -105,8 +105,8 @@ internal sealed class VrmMenuVoicePanel
         }
 
         _view._voiceSpeedUiWired = true;
-        _view._voiceSpeedSlider.lowValue = 0.8f;
-        _view._voiceSpeedSlider.highValue = 1.5f;
+        _view._voiceSpeedSlider.lowValue = AivisVoiceSelectionStore.MinSpeedScale;
+        _view._voiceSpeedSlider.highValue = AivisVoiceSelectionStore.MaxSpeedScale;
         _view._voiceSpeedSlider.RegisterValueChangedCallback(OnVoiceSpeedSliderChanged);
     }
 
