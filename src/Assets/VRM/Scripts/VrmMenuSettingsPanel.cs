@@ -414,8 +414,8 @@ internal sealed class VrmMenuSettingsPanel
         if (!_view._speechVolumeUiWired)
         {
             _view._speechVolumeUiWired = true;
-            _view._speechVolumeSlider.lowValue = 0;
-            _view._speechVolumeSlider.highValue = 100;
+            _view._speechVolumeSlider.lowValue = AivisSpeechVolumeStore.MinVolumePercent;
+            _view._speechVolumeSlider.highValue = AivisSpeechVolumeStore.MaxVolumePercent;
             _view._speechVolumeSlider.RegisterValueChangedCallback(OnSpeechVolumeSliderChanged);
         }
 
