@@ -215,18 +215,18 @@ namespace VrmAiFriend
         {
             if (!CharacterConfigStore.TryLoad(
                     out _,
-                    out string openingPrompt,
-                    out string theme,
-                    out int maxOutputTokens,
-                    out string personalityText,
-                    out var personalityData,
-                    out string notes))
+                    out string aiName,
+                    out string aiGender,
+                    out int aiAge,
+                    out string otherInstructions,
+                    out var personality,
+                    out string systemInstruction))
             {
                 return false;
             }
 
-            CharacterConfigStore.Save(userName, openingPrompt, theme, maxOutputTokens, personalityText,
-                personalityData, notes);
+            CharacterConfigStore.Save(userName, aiName, aiGender, aiAge, otherInstructions,
+                personality, systemInstruction);
             return true;
         }
 
