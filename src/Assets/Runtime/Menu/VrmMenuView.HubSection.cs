@@ -203,7 +203,7 @@ internal sealed class VrmMenuHubSection
             });
         };
 
-        _view._hubHeartsList.fixedItemHeight = 52f;
+        _view._hubHeartsList.fixedItemHeight = VrmMenuView.HubHeartsItemHeight;
         _view._hubHeartsList.virtualizationMethod = CollectionVirtualizationMethod.FixedHeight;
         _view._hubHeartsList.itemsSource = _view._heartedModels;
         _view._hubHeartsList.selectionType = SelectionType.Single;

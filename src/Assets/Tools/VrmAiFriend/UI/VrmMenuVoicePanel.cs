@@ -320,7 +320,7 @@ internal sealed class VrmMenuVoicePanel
         _view._aivisModelList.makeItem = MakeAivisModelListItem;
         _view._aivisModelList.bindItem = BindAivisModelListItem;
         _view._aivisModelList.unbindItem = UnbindAivisModelListItem;
-        _view._aivisModelList.fixedItemHeight = 52f;
+        _view._aivisModelList.fixedItemHeight = VrmMenuView.AivisModelItemHeight;
         _view._aivisModelList.virtualizationMethod = CollectionVirtualizationMethod.FixedHeight;
     }
 
