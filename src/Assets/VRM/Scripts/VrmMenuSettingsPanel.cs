@@ -539,7 +539,7 @@ internal sealed class VrmMenuSettingsPanel
         while (true)
         {
             RefreshMicStatusLabel();
-            yield return new WaitForSeconds(4f);
+            yield return new WaitForSeconds(VrmMenuView.MicStatusPollIntervalSeconds);
         }
     }
 
@@ -569,7 +569,7 @@ internal sealed class VrmMenuSettingsPanel
         while (true)
         {
             _ = UpdateAivisRuntimeStatusAsync();
-            yield return new WaitForSeconds(4f);
+            yield return new WaitForSeconds(VrmMenuView.AivisStatusPollIntervalSeconds);
         }
     }
 
