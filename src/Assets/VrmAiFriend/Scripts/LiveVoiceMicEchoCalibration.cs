@@ -281,7 +281,7 @@ public class LiveVoiceMicEchoCalibration
             "3秒間、黙っていください...");
         _host._micCalibrationPhase = MicCalibrationPhase.Silent;
         _host._micCalibrationRmsSamples.Clear();
-        float silentEnd = Time.realtimeSinceStartup + 3f;
+        float silentEnd = Time.realtimeSinceStartup + MicCalibrationSilentSeconds;
         while (Time.realtimeSinceStartup < silentEnd)
         {
             if (!_host.microphoneCapture.IsReceivingAudio
@@ -294,7 +294,7 @@ public class LiveVoiceMicEchoCalibration
             yield return null;
         }
 
-        if (_host._micCalibrationRmsSamples.Count < 10)
+        if (_host._micCalibrationRmsSamples.Count < MicCalibrationMinSilentSamples)
         {
             FailMicSensitivityCalibration(
                 "マイク音声を取得できませんでした。再接続直後は数秒待ってから再度お試しください。");
@@ -302,7 +302,7 @@ public class LiveVoiceMicEchoCalibration
         }
 
         float idleNoiseP95 = PcmAudioMetrics.ComputePercentile(_host._micCalibrationRmsSamples, 0.95f);
-        if (idleNoiseP95 > 0.06f)
+        if (idleNoiseP95 > MicCalibrationIdleNoiseMax)
         {
             CommitAmbientGateCalibration(idleNoiseP95, 0f);
             SoftSkipMicSensitivityCalibration(
@@ -328,7 +328,7 @@ public class LiveVoiceMicEchoCalibration
                 ? "マイクが再接続されました。マイクの感度を調整します。これはマイク調整用の音声です。"
                 : "マイクの感度を調整します。これはマイク調整用の音声です。");
 
-        if (_host._micCalibrationRmsSamples.Count < 10)
+        if (_host._micCalibrationRmsSamples.Count < MicCalibrationMinEchoSamples)
         {
             FailMicSensitivityCalibration("テスト音声中のマイク計測に失敗しました。");
             yield break;
@@ -336,7 +336,7 @@ public class LiveVoiceMicEchoCalibration
 
         float echoPeak = _host._micCalibrationEchoPeak;
 
-        if (echoPeak < idleNoiseP95 * 1.15f)
+        if (echoPeak < idleNoiseP95 * MicCalibrationEchoMinRatio)
         {
             SoftSkipMicSensitivityCalibration(
                 "エコーがほとんど検出されませんでした（ヘッドホン利用時は調整不要です）。");
@@ -467,7 +467,7 @@ public class LiveVoiceMicEchoCalibration
             return;
         }
 
-        if (_host._micCalibrationRmsSamples.Count < 10)
+        if (_host._micCalibrationRmsSamples.Count < MicCalibrationMinSilentSamples)
         {
             SoftSkipMicSensitivityCalibration(
                 "起動挨拶開始までの無音サンプルが不足したため感度調整をスキップしました。",
@@ -478,7 +478,7 @@ public class LiveVoiceMicEchoCalibration
         float idleNoiseP95 = PcmAudioMetrics.ComputePercentile(
             _host._micCalibrationRmsSamples,
             0.95f);
-        if (idleNoiseP95 > 0.06f)
+        if (idleNoiseP95 > MicCalibrationIdleNoiseMax)
         {
             CommitAmbientGateCalibration(idleNoiseP95, 0f);
             SoftSkipMicSensitivityCalibration(
@@ -532,7 +532,7 @@ public class LiveVoiceMicEchoCalibration
         float idleNoiseP95 = _host._micCalibrationIdleNoiseP95;
         float echoPeak = _host._micCalibrationEchoPeak;
 
-        if (_host._micCalibrationEchoSampleCount < 10)
+        if (_host._micCalibrationEchoSampleCount < MicCalibrationMinEchoSamples)
         {
             SoftSkipMicSensitivityCalibration(
                 "起動挨拶中のマイク計測が不足したため感度調整をスキップしました。",
@@ -540,7 +540,7 @@ public class LiveVoiceMicEchoCalibration
             return;
         }
 
-        if (echoPeak < idleNoiseP95 * 1.15f)
+        if (echoPeak < idleNoiseP95 * MicCalibrationEchoMinRatio)
         {
             SoftSkipMicSensitivityCalibration(
                 "エコーがほとんど検出されませんでした（ヘッドホン利用時は調整不要です）。",
@@ -592,14 +592,14 @@ public class LiveVoiceMicEchoCalibration
             0.01f);
 
         float threshold;
-        if (echoPeak < idleNoiseP95 * 1.15f)
+        if (echoPeak < idleNoiseP95 * MicCalibrationEchoMinRatio)
         {
             threshold = floor;
         }
         else
         {
             float echoMargin = Mathf.Max(
-                echoPeak * 0.08f,
+                echoPeak * PlaybackGateEchoMarginRatio,
                 idleNoiseP95 * 0.5f,
                 0.006f);
             threshold = Mathf.Max(floor, echoPeak + echoMargin);
@@ -607,10 +607,10 @@ public class LiveVoiceMicEchoCalibration
 
         if (IsWindowsRuntime())
         {
-            threshold /= 2f;
+            threshold /= WindowsMicSensitivityBoost;
         }
 
-        return Mathf.Max(threshold, 0.005f);
+        return Mathf.Max(threshold, PlaybackGateThresholdFloor);
     }
 
     internal bool IsWindowsRuntime()
