@@ -720,9 +720,9 @@ public class LiveVoiceMicEchoCalibration
         }
 
         _host._ambientIdleRmsSamples.Add(rms);
-        if (_host._ambientIdleRmsSamples.Count > 240)
+        if (_host._ambientIdleRmsSamples.Count > AmbientGateMaxIdleSamples)
         {
-            int removeCount = _host._ambientIdleRmsSamples.Count - 240;
+            int removeCount = _host._ambientIdleRmsSamples.Count - AmbientGateMaxIdleSamples;
             _host._ambientIdleRmsSamples.RemoveRange(0, removeCount);
         }
 
@@ -732,13 +732,13 @@ public class LiveVoiceMicEchoCalibration
             return;
         }
 
-        if (_host._ambientIdleRmsSamples.Count < 40)
+        if (_host._ambientIdleRmsSamples.Count < AmbientGateMinIdleSamples)
         {
             return;
         }
 
         if (_host._lastAmbientAdjustRealtime > 0f
-            && Time.realtimeSinceStartup - _host._lastAmbientAdjustRealtime < 5f)
+            && Time.realtimeSinceStartup - _host._lastAmbientAdjustRealtime < AmbientGateAdjustIntervalSeconds)
         {
             return;
         }
