@@ -447,7 +447,7 @@ public class LiveVoiceReconnectHandler
         }
 
         idleMotion.BeginControlledPlayback();
-        const float blend = 0.2f;
+        const float blend = LiveVoiceConversationController.QuitWaveBlendSeconds;
         yield return idleMotion.CrossfadeToDefaultStateAtStartCoroutine(blend);
         if (!idleMotion.PlayClipOnce(clip, blend))
         {
