@@ -323,7 +323,7 @@ public class VrmMenuManager : MonoBehaviour, IVrmMenuManagerHost
         _personalityCoordinator.RequestProfileSettingsApplyIfDirty(onContinue);
     }
 
-    public Task<(bool ok, string note)> ApplyCharacterSetAsync(string setId)
+    public Task<(bool ok, string error)> ApplyCharacterSetAsync(string setId)
     {
         return _characterSetCoordinator.ApplyCharacterSetAsync(setId);
     }
