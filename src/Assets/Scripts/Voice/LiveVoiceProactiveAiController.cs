@@ -249,7 +249,7 @@ public class LiveVoiceProactiveAiController
         if (_host.aivisPlayer != null && _host.aivisPlayer.IsSpeaking) return;
         if (_host._postSpeechMuteTimer > 0f) return;
         if (_host._proactiveRequestInFlight || _host._proactiveTurnInProgress) return;
-        if (now - _host._lastAmbientCareRealtime < 240f)
+        if (now - _host._lastAmbientCareRealtime < LiveVoiceConversationController.AmbientCareCooldownSeconds)
         {
             _host._pendingAmbientCareEvent = AmbientCareEventKind.None;
             return;
