@@ -58,19 +58,19 @@ public class LiveVoiceStartupReadiness
                 return;
             }
 
-            if (!await WaitForAiReadyAsync(45f))
+            if (!await WaitForAiReadyAsync(LiveVoiceConversationController.StartupAnnounceAiWaitSeconds))
             {
                 _host._startupHadAnnouncementFailure = true;
                 await SpeakStartupAnnouncementAsync("AIに接続できません。");
             }
 
-            if (!await WaitForMicrophoneReadyAsync(12f))
+            if (!await WaitForMicrophoneReadyAsync(LiveVoiceConversationController.StartupAnnounceMicWaitSeconds))
             {
                 _host._startupHadAnnouncementFailure = true;
                 await SpeakStartupAnnouncementAsync("マイクが見つかりません。");
             }
 
-            if (!await WaitForHubRestoreReadyAsync(45f))
+            if (!await WaitForHubRestoreReadyAsync(LiveVoiceConversationController.StartupAnnounceHubWaitSeconds))
             {
                 _host._startupHadAnnouncementFailure = true;
                 await SpeakStartupAnnouncementAsync("ブイロイドハブに接続できません。");
@@ -106,7 +106,7 @@ public class LiveVoiceStartupReadiness
             return true;
         }
 
-        if (await WaitForAivisConnectedAsync(25f))
+        if (await WaitForAivisConnectedAsync(LiveVoiceConversationController.StartupAnnounceAivisInitialWaitSeconds))
         {
             return true;
         }
@@ -126,14 +126,14 @@ public class LiveVoiceStartupReadiness
         AivisSpeechPlayer.TryLaunchAivisSpeechApplication();
         await PlayAivisStartupGuidanceClipAsync(AivisSpeechPlayer.StartupGuidanceClipKind.Start);
 
-        if (await WaitForAivisConnectedAsync(45f))
+        if (await WaitForAivisConnectedAsync(LiveVoiceConversationController.StartupAnnounceAivisAfterStartWaitSeconds))
         {
             return true;
         }
 
         await PlayAivisStartupGuidanceClipAsync(AivisSpeechPlayer.StartupGuidanceClipKind.Check);
 
-        if (await WaitForAivisConnectedAsync(90f))
+        if (await WaitForAivisConnectedAsync(LiveVoiceConversationController.StartupAnnounceAivisAfterCheckWaitSeconds))
         {
             return true;
         }
@@ -320,7 +320,7 @@ public class LiveVoiceStartupReadiness
         }
 
         _host.aivisPlayer.EnqueueSentence(phrase);
-        await WaitUntilAivisNotSpeakingAsync(30f);
+        await WaitUntilAivisNotSpeakingAsync(LiveVoiceConversationController.StartupAnnounceSpeechWaitSeconds);
     }
 
     internal async Task WaitUntilAivisNotSpeakingAsync(float timeoutSeconds)
