@@ -596,7 +596,7 @@ public class LiveVoiceAivisSpeechPipeline
 
     internal System.Collections.IEnumerator QueryToolSpeechFallbackCoroutine()
     {
-        yield return new WaitForSecondsRealtime(3.0f);
+        yield return new WaitForSecondsRealtime(LiveVoiceConversationController.QueryToolSpeechFallbackSeconds);
 
         string phrase = _host._queryToolSpeechFallbackPhrase;
         _host._queryToolSpeechFallbackCoroutine = null;
