@@ -57,6 +57,13 @@ public class VroidHubJobTests
         Assert.Equal(new[] { "制服の少女 (ハルカ)", "パーカーの男の子 (ソウタ)" }, list.Query<Label>(className: "hub-hearts-name").ToList().Select(l => l.text));
         var thumbs = list.Query<VisualElement>(className: "hub-hearts-thumb").ToList();
         app.Until(() => thumbs.All(t => t.style.backgroundImage.value.texture != null));
+
+        // A thumbnail that fails and is asked for again from its callback is fetched again.
+        var loader = VroidHubThumbnailLoader.GetOrCreate(null);
+        string missing = TestEnvironment.Serve(_ => (404, "")) + "/missing.png";
+        int answers = 0;
+        loader.Load(missing, _ => { if (++answers == 1) loader.Load(missing, __ => answers++); });
+        app.Until(() => answers == 2);
     }
 
     [Fact]

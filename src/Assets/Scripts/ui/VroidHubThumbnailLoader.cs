@@ -65,12 +65,11 @@ public class VroidHubThumbnailLoader : MonoBehaviour
 
             if (_pending.TryGetValue(url, out List<Action<Texture2D>> list))
             {
+                _pending.Remove(url);
                 foreach (var cb in list)
                 {
                     cb?.Invoke(tex);
                 }
-
-                _pending.Remove(url);
             }
         }
     }
