@@ -193,6 +193,19 @@ public class AvatarJobTests
         Assert.Equal("Player", Model.transform.parent.name);
     }
 
+    // Rules: a bundled reload that fails keeps the character that was shown.
+    [Fact]
+    public void FailedBundledReloadKeepsTheShownCharacter()
+    {
+        using var app = StartQuiet();
+        var reload = Find<VrmMenuManager>().ReloadBundledAppearanceAsync("VRM/Missing.vrm", forceReload: true, clearHubSelection: false);
+        app.Until(() => reload.IsCompleted);
+        app.Run(0.2f);
+        Assert.False(reload.Result);
+        Assert.Equal("AvatarSample_M_VRM10", Model.name);
+        Assert.True(Model.GetComponentInChildren<Renderer>().enabled);
+    }
+
     // Rules: a touch is ignored while the menu is open; a touch during a dance stops it and still reacts.
     [Fact]
     public void TouchIsIgnoredUnderTheOpenMenuAndStopsADance()

@@ -146,7 +146,9 @@ public sealed class VrmMenuAppearanceSwitcher
             _host.AppliedHubModelId = null;
         }
 
-        HideCurrentModelForSwitch();
+        if (_host.CurrentModel == null)
+            TryRecoverCurrentModelReference();
+        SetBodyMeshVisible(_host.CurrentModel, false);
 
         _host.AppliedHubModelId = null;
         _host.ActiveHubModel = null;
